@@ -353,9 +353,9 @@ public class MaskMarkListEditor : UserControl
     private void StackRows()
     {
         if (_rows.Length == 0) return;
-        int gap = LogicalToDeviceUnits(6);
+        int gap = this.LogicalToDeviceUnits(6);
         // At 96 dpi this is 132 + 10 = 142, the y of the Name row, just under the list (8 + 124).
-        int y = _list.Bottom + LogicalToDeviceUnits(10);     // onder de knoppen naast de lijst
+        int y = _list.Bottom + this.LogicalToDeviceUnits(10);     // onder de knoppen naast de lijst
         foreach (var row in _rows)
         {
             var vis = row.Where(c => !_hidden.Contains(c)).ToList();

@@ -144,8 +144,8 @@ namespace SysaBex.Forms
             {
                 // Sizes in this handler are device pixels, so the logical gaps are scaled to the
                 // current DPI.
-                int edge = LogicalToDeviceUnits(10);
-                int gap  = LogicalToDeviceUnits(8);
+                int edge = this.LogicalToDeviceUnits(10);
+                int gap  = this.LogicalToDeviceUnits(8);
                 btnClose.Left    = bottom.ClientSize.Width - btnClose.Width - edge;
                 btnPrint.Left    = btnClose.Left - btnPrint.Width - gap;
                 _btnSaveBar.Left = btnPrint.Left - _btnSaveBar.Width - gap;
@@ -396,7 +396,7 @@ namespace SysaBex.Forms
                 // Never taller than the screen's working area.
                 int h       = Math.Min(needed, screenH);
                 // Keeps the left panel at full width plus at least 300 logical px for the preview.
-                MinimumSize = new Size(left.Width + LogicalToDeviceUnits(300) + chromeW, h);
+                MinimumSize = new Size(left.Width + this.LogicalToDeviceUnits(300) + chromeW, h);
                 Height      = h;
             };
             ResumeLayout(true);
@@ -489,7 +489,7 @@ namespace SysaBex.Forms
             _cboSource.Items.Add("(printer default)");
             try
             {
-                foreach (string s in QslLabelPrinter.PaperSources(PrinterName))
+                foreach (string s in QslCardPrinter.PaperSources(PrinterName))
                     _cboSource.Items.Add(s);
             }
             catch { }
@@ -717,7 +717,7 @@ namespace SysaBex.Forms
             catch (Exception ex)
             {
                 AppLogger.App.Exception("QSL sheet preview", ex);
-                SetInfo("Preview failed — see SysaBex.log");
+                SetInfo("Preview failed — see QSLPrint.log");
             }
         }
 
@@ -834,7 +834,7 @@ namespace SysaBex.Forms
         {
             // The dialog turns off auto-scaling, so every size is scaled by hand. Example: at 144
             // DPI, U(360) = 540 px.
-            int U(int px) => (int)(DeviceDpi / 96f * px);
+            int U(int px) => (int)(this.DeviceDpi / 96f * px);
 
             using var f = new Form
             {
@@ -995,7 +995,7 @@ namespace SysaBex.Forms
 
         private string? PromptText(string title, string initial)
         {
-            int U(int px) => (int)(DeviceDpi / 96f * px);
+            int U(int px) => (int)(this.DeviceDpi / 96f * px);
 
             using var f = new Form
             {

@@ -103,8 +103,8 @@ public class SheetStartDialog : Form
             int titleHeight = Height - ClientSize.Height;
             int borderWidth = Width - ClientSize.Width;
             // Minimum sizes after AutoScale and border adjustments
-            MinimumSize = new Size(Math.Max(MinimumSize.Width, LogicalToDeviceUnits(620) + borderWidth), 
-                                   bottom.Height + LogicalToDeviceUnits(320) + titleHeight);
+            MinimumSize = new Size(Math.Max(MinimumSize.Width, this.LogicalToDeviceUnits(620) + borderWidth), 
+                                   bottom.Height + this.LogicalToDeviceUnits(320) + titleHeight);
             // Also ensure the window height is enough
             if (Height < MinimumSize.Height)
                 Height = MinimumSize.Height;

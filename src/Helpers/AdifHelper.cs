@@ -113,12 +113,12 @@ public static class AdifHelper
         { s = a; a = ""; }
         // Any non-empty state passes through unchecked only when the DXCC has no known subdivision
         // list.
-        string state = s.Length == 0 ? "" : (!AdifEnums.KnowsSubdivisions(dxcc)) ? s
+        string outState = s.Length == 0 ? "" : (!AdifEnums.KnowsSubdivisions(dxcc)) ? s
                          : AdifEnums.IsSubdivision(dxcc, s) ? AdifEnums.ExportSubdivision(dxcc, s) : "";
         // The own tags carry a value only when the standard tag was left empty, so a value never
         // appears in both.
-        return new(state, sect,
-                   state.Length == 0 ? s : "",
+        return new(outState, sect,
+                   outState.Length == 0 ? s : "",
                    sect.Length == 0 ? a : "");
     }
 

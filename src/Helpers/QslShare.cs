@@ -51,7 +51,7 @@ namespace SysaBex.Helpers
             return (kind == KindLabel ? "QSL label" : kind == KindCard ? "QSL card" : "QSL sheet") + " - " + safe + ".json";
         }
 
-        public static List<(string file, string json)> AllForExport(string kind)
+        public static List<(string FileName, string Json)> AllForExport(string kind)
         {
             var files = new List<(string, string)>();
             if (kind == KindLabel)

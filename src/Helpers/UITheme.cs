@@ -70,8 +70,8 @@ namespace SysaBex.Helpers
         internal static readonly Color HeaderText = Color.White;
 
         // Forms without autoscaling follow the monitor's DPI themselves: the DPI a form was built
-        // for is remembered, and on HandleCreated and every DpiChanged the form is re-scaled to the
-        // DPI of the screen it is on.
+        // for is remembered, and on HandleCreated the form is re-scaled to the DPI of the screen it
+        // is on.
         private static readonly ConditionalWeakTable<Form, StrongBox<int>> _builtDpi = new();
 
         private static void FollowDpi(Form f)
@@ -82,8 +82,6 @@ namespace SysaBex.Helpers
             var built = new StrongBox<int>(f.DeviceDpi); // what Size/Font/positions are built for
             _builtDpi.Add(f, built);
             f.HandleCreated += (_, _) => RescaleTo(f, built);
-            // BeginInvoke runs the rescale after the DpiChanged handlers have returned.
-            f.DpiChanged += (_, _) => f.BeginInvoke(new Action(() => RescaleTo(f, built)));
         }
 
         private static void RescaleTo(Form f, StrongBox<int> built)

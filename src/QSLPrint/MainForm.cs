@@ -131,9 +131,6 @@ public sealed class MainForm : Form
         // LogicalToDeviceUnits needs the window's real DPI, which is only known once the handle
         // exists.
         HandleCreated += (_, _) => ScaleGrid();
-        // Posted rather than run at once, so the rescale happens after the form has applied the
-        // new DPI and fonts.
-        DpiChanged += (_, _) => BeginInvoke(ScaleGrid);
         // The grid can ask for rows beyond _shown while RowCount is changing. Those cells show
         // empty.
         _grid.CellValueNeeded += (_, e) => e.Value = e.RowIndex < _shown.Count ? Cell(_shown[e.RowIndex], _grid.Columns[e.ColumnIndex].Name) : "";
@@ -254,8 +251,8 @@ public sealed class MainForm : Form
     internal void ScaleGrid()
     {
         // Sizes are given at 96 DPI and scaled up, so at 144 DPI the 24 becomes 36.
-        _grid.ColumnHeadersHeight = LogicalToDeviceUnits(24);
-        _grid.RowTemplate.Height = LogicalToDeviceUnits(22);   // scales the grid's rows too.
+        _grid.ColumnHeadersHeight = this.LogicalToDeviceUnits(24);
+        _grid.RowTemplate.Height = this.LogicalToDeviceUnits(22);   // scales the grid's rows too.
         foreach (DataGridViewRow r in _grid.Rows) r.Height = _grid.RowTemplate.Height;   // and keeps the rows that already exist.
         var hFont = _grid.ColumnHeadersDefaultCellStyle.Font ?? _grid.Font;
         var vFont = _grid.DefaultCellStyle.Font ?? _grid.Font;
@@ -263,9 +260,9 @@ public sealed class MainForm : Form
         {
             // A column's floor is its header text plus 18 logical pixels. Columns in WidestValue
             // also fit their widest sample plus 10, whichever is larger.
-            int width = TextRenderer.MeasureText(c.HeaderText, hFont).Width + LogicalToDeviceUnits(18);
+            int width = TextRenderer.MeasureText(c.HeaderText, hFont).Width + this.LogicalToDeviceUnits(18);
             if (WidestValue.TryGetValue(c.Name, out var widest))
-                width = Math.Max(width, TextRenderer.MeasureText(widest, vFont).Width + LogicalToDeviceUnits(10));
+                width = Math.Max(width, TextRenderer.MeasureText(widest, vFont).Width + this.LogicalToDeviceUnits(10));
             c.MinimumWidth = width;
         }
     }

@@ -1,0 +1,13 @@
+namespace QSLPrint.Tests;
+
+/// <summary>A fresh QSLPRINT_HOME for a test class, so app data and documents land in a temp folder.</summary>
+public static class TestHome
+{
+    public static string Fresh()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "qslprint-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("QSLPRINT_HOME", dir);
+        return dir;
+    }
+}
