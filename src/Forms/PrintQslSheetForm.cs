@@ -94,7 +94,7 @@ namespace SysaBex.Forms
             RenderPreview();
         }
 
-        private static QslSheetTemplate Clone(QslSheetTemplate t)
+        internal static QslSheetTemplate Clone(QslSheetTemplate t)
             => JsonConvert.DeserializeObject<QslSheetTemplate>(JsonConvert.SerializeObject(t))!;
 
         // ---------------------------------------------------------------- layout ---
@@ -814,11 +814,6 @@ namespace SysaBex.Forms
                     QslSentDate  = flag.Value.date;
                     QslSentVia   = flag.Value.via;
                 }
-
-                // OK is returned even when the user declines marking. The caller reads MarkQslSent
-                // to decide.
-                DialogResult = DialogResult.OK;
-                Close();
             }
             catch (Exception ex)
             {

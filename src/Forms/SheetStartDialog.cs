@@ -42,7 +42,7 @@ public class SheetStartDialog : Form
     {
         SuspendLayout();
         AutoScaleDimensions = new SizeF(96F, 96F);
-        AutoScaleMode = AutoScaleMode.Font;
+        AutoScaleMode = AutoScaleMode.Dpi;
         
         Text = "Print QSL Label Sheets — where to start";
         Icon = UITheme.AppIcon;

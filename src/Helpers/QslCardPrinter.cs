@@ -855,7 +855,7 @@ public static class QslCardPrinter
 
   // Turns the card's design space into its printed orientation, keeping the
   // card's top-left corner at the origin.
-  private static void ApplyRotation(Graphics g, int rot, float w, float h)
+  internal static void ApplyRotation(Graphics g, int rot, float w, float h)
   {
     switch (rot)
     {
