@@ -122,7 +122,7 @@ namespace System.Windows.Forms
                 radios.Add((rb, r));
                 panel.Controls.Add(rb);
             }
-            var row = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(3, 12, 3, 3) };
+            var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(3, 12, 3, 3) };
             TaskDialogButton result = TaskDialogButton.Cancel;
             foreach (var b in page.Buttons)
             {

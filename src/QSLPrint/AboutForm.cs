@@ -12,7 +12,7 @@ internal sealed class AboutForm : Form
     {
         SuspendLayout();
         AutoScaleDimensions = new SizeF(96F, 96F);
-        AutoScaleMode = AutoScaleMode.Font;
+        AutoScaleMode = AutoScaleMode.Dpi;
         Font = new Font("Segoe UI", 9f);
         Text = "About QSLPrint";
         FormBorderStyle = FormBorderStyle.FixedDialog;
