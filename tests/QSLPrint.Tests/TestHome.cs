@@ -1,3 +1,5 @@
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QSLPrint.Tests;
 
 /// <summary>A fresh QSLPRINT_HOME for a test class, so app data and documents land in a temp folder.</summary>

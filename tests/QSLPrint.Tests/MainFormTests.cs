@@ -1,0 +1,106 @@
+using SysaBex.Models;
+
+namespace QSLPrint.Tests;
+
+/// <summary>The main window's own jobs: start, import, filter and sort, export, the list's menu, the already-sent question.</summary>
+public class MainFormTests
+{
+    private readonly string _home = TestHome.Fresh();
+
+    public MainFormTests() => MainForm.SkipUpdateCheckAtStart = true;
+
+    private const string Adif = "<ADIF_VER:5>3.1.5<EOH>\n"
+        + "<CALL:5>DL1AB<QSO_DATE:8>20240305<TIME_ON:4>0741<BAND:3>20m<MODE:3>SSB<QSL_VIA:5>DL9XX<EOR>\n"
+        + "<CALL:5>G4XYZ<QSO_DATE:8>20240410<TIME_ON:4>1200<BAND:3>40m<MODE:2>CW<QSL_SENT:1>Y<EOR>\n"
+        + "<CALL:5>K1ABC<QSO_DATE:8>20240601<TIME_ON:4>2300<BAND:3>20m<MODE:2>CW<EOR>\n";
+
+    private string WriteAdif(string name, string text)
+    {
+        var p = Path.Combine(_home, name);
+        File.WriteAllText(p, text);
+        return p;
+    }
+
+    /// <summary>Runs a timer that finds the first open form that matches and acts on it, while a modal dialog runs.</summary>
+    internal static void Answer(Func<Form, bool> match, Action<Form> act)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (_, _) =>
+        {
+            var f = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
+            if (f == null) return;
+            t.Stop(); t.Dispose();
+            act(f);
+        };
+        t.Start();
+    }
+
+    internal static IEnumerable<Control> All(Control root)
+        => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    internal static void Click(Form f, string text)
+        => All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
+
+    [Fact]
+    public void StartShowsTheListAndRemembersPlaceAndNotSent()
+    {
+        using (var f = new MainForm())
+        {
+            f.Show();
+            Assert.Equal(13, f.Grid.Columns.Count);
+            Assert.StartsWith("Import an ADIF file to begin", ((StatusStrip)f.Controls.OfType<StatusStrip>().Single()).Items[0].Text);
+            f.NotSentBox.Checked = false;
+            f.Bounds = new Rectangle(40, 30, 900, 500);
+            f.Close();
+        }
+        using var again = new MainForm();
+        Assert.False(again.NotSentBox.Checked);
+        Assert.Equal(new Rectangle(40, 30, 900, 500), again.Bounds);
+    }
+
+    [Fact]
+    public void ImportReportsNewDuplicatesAndUnreadableAndKeepsTheList()
+    {
+        var good = WriteAdif("log.adi", Adif);
+        var empty = WriteAdif("empty.adi", "nothing here");
+        using (var f = new MainForm())
+        {
+            f.ImportFiles(new[] { good }, quiet: true);
+            Assert.Equal("log.adi: 3 new", f.LastImportReport);
+            f.ImportFiles(new[] { good, empty, Path.Combine(_home, "missing.adi") }, quiet: true);
+            var lines = f.LastImportReport.Split('\n').Select(l => l.Trim()).ToArray();
+            Assert.Equal("log.adi: 0 new, 3 already in the list (skipped)", lines[0]);
+            Assert.StartsWith("empty.adi: NOT read", lines[1]);
+            Assert.StartsWith("missing.adi: NOT read", lines[2]);
+        }
+        using var next = new MainForm();
+        Assert.Equal(3, next.List.Entries.Count);
+        Assert.Equal("log.adi", next.List.Entries[0].Source);
+    }
+
+    [Fact]
+    public void FiltersNarrowTheRowsAndHeaderClicksSort()
+    {
+        using var f = new MainForm();
+        f.ImportFiles(new[] { WriteAdif("log.adi", Adif) }, quiet: true);
+        f.NotSentBox.Checked = true;
+        Assert.Equal(new[] { "DL1AB", "K1ABC" }, f.Filtered().Select(e => e.Qso.Callsign).ToArray());
+        f.NotSentBox.Checked = false;
+        f.BandBox.SelectedItem = "20m";
+        Assert.Equal(2, f.Filtered().Count());
+        f.CallBox.Text = "k1";
+        Assert.Equal("K1ABC", Assert.Single(f.Filtered()).Qso.Callsign);
+        Assert.Contains("1 shown  -  3 in the list, 2 not sent yet", All(f).OfType<Label>().Select(l => l.Text));
+        f.CallBox.Text = ""; f.BandBox.SelectedItem = "All";
+
+        // Call column: the first click sorts up, the second down.
+        string FirstCall() => (string)f.Grid.Rows[0].Cells[0].Value;
+        f.Show();
+        var call = f.Grid.Columns["Call"].Index;
+        var click = typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        click.Invoke(f.Grid, new object[] { new DataGridViewCellMouseEventArgs(call, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)) });
+        Assert.Equal("DL1AB", FirstCall());
+        click.Invoke(f.Grid, new object[] { new DataGridViewCellMouseEventArgs(call, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)) });
+        Assert.Equal("K1ABC", FirstCall());
+    }
+}
