@@ -103,4 +103,95 @@ public class MainFormTests
         click.Invoke(f.Grid, new object[] { new DataGridViewCellMouseEventArgs(call, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)) });
         Assert.Equal("K1ABC", FirstCall());
     }
+
+    private static void Menu(MainForm f, string text)
+        => f.MainMenuStrip!.Items.Cast<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
+            .First(i => i.Text.Replace("&", "").StartsWith(text)).PerformClick();
+
+    [Fact]
+    public void ExportWritesThePrintedQsosWithTheirSentFields()
+    {
+        using var f = new MainForm();
+        string said = "";
+        Answer(d => d.GetType().Name.Contains("MessageBox"), d => { said = (string)d.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(d); d.Close(); });
+        Menu(f, "Export ADIF");
+        Assert.Equal("The list is empty.", said);
+
+        f.ImportFiles(new[] { WriteAdif("log.adi", Adif) }, quiet: true);
+        f.List.MarkSent(new[] { f.List.Entries[0].Qso }, "2024-07-01", "Bureau");
+        var target = Path.Combine(_home, "out.adi");
+        Answer(d => d.Text == "Export ADIF" && All(d).OfType<RadioButton>().Any(), d =>
+        {
+            Assert.True(All(d).OfType<RadioButton>().First().Checked);   // only the printed ones
+            Answer(s => s.GetType().FullName!.Contains("CommonDialog"), s =>
+            {
+                All(s).OfType<ComboBox>().First(c => c.Text.EndsWith(".adi")).Text = target;
+                Click(s, "Save");
+            });
+            Click(d, "OK");
+        });
+        Menu(f, "Export ADIF");
+        var adi = File.ReadAllText(target);
+        Assert.Contains("<CALL:5>DL1AB", adi);
+        Assert.DoesNotContain("K1ABC", adi);
+        Assert.Contains("<QSL_SENT:1>Y", adi);
+        Assert.Contains("<QSLSDATE:8>20240701", adi);
+        Assert.Contains("<QSL_SENT_VIA:1>B", adi);
+    }
+
+    private static void Row(MainForm f, string call)
+    {
+        f.Grid.ClearSelection();
+        foreach (DataGridViewRow r in f.Grid.Rows) if ((string)r.Cells[0].Value == call) r.Selected = true;
+    }
+
+    private static void ContextItem(MainForm f, string text)
+        => f.Grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick();
+
+    [Fact]
+    public void ListMenuMarksNotSentRemovesAndClearsOnlyOnYes()
+    {
+        using var f = new MainForm();
+        f.Show();
+        f.NotSentBox.Checked = false;
+        f.ImportFiles(new[] { WriteAdif("log.adi", Adif) }, quiet: true);
+        f.List.MarkSent(f.List.Entries.Select(e => e.Qso).Where(q => q.Callsign == "G4XYZ"), "2024-07-01", "Bureau");
+        f.NotSentBox.Checked = true; f.NotSentBox.Checked = false;   // refill after the marking
+
+        Row(f, "G4XYZ");
+        ContextItem(f, "Mark as NOT sent");
+        var g4 = f.List.Entries.Single(e => e.Qso.Callsign == "G4XYZ");
+        Assert.Equal(("", "", false), (g4.Qso.QslSent, g4.Qso.QslSentDate, g4.Printed));
+
+        Row(f, "K1ABC");
+        Answer(d => d.GetType().Name == "MessageBoxForm", d => Click(d, "Yes"));
+        ContextItem(f, "Remove from the list");
+        Assert.DoesNotContain(f.List.Entries, e => e.Qso.Callsign == "K1ABC");
+
+        Answer(d => d.GetType().Name == "MessageBoxForm", d => Click(d, "No"));
+        Menu(f, "Clear list");
+        Assert.Equal(2, f.List.Entries.Count);
+        Answer(d => d.GetType().Name == "MessageBoxForm", d => Click(d, "Yes"));
+        Menu(f, "Clear list");
+        var saved = new WorkList();
+        saved.Load();
+        Assert.Empty(saved.Entries);
+    }
+
+    [Theory]
+    [InlineData("Skip them (1 new)", new[] { "K1ABC" })]
+    [InlineData("Print all", new[] { "G4XYZ", "K1ABC" })]
+    [InlineData("Cancel", null)]
+    public void AlreadySentQuestionSkipsPrintsAllOrCancels(string button, string[]? printed)
+    {
+        using var f = new MainForm();
+        f.ImportFiles(new[] { WriteAdif("log.adi", Adif) }, quiet: true);
+        var recs = f.List.Entries.Select(e => e.Qso).Where(q => q.Callsign != "DL1AB").ToList();
+        string heading = "";
+        Answer(d => d.Text == "Some QSOs already sent", d => { heading = All(d).OfType<Label>().First().Text; Click(d, button); });
+        var filter = typeof(MainForm).GetMethod("FilterAlreadySent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        var got = (List<QsoRecord>?)filter.Invoke(f, new object[] { recs });
+        Assert.Equal("1 of the 2 selected QSO(s) already have QSL Sent = Y.", heading);
+        Assert.Equal(printed, got?.Select(q => q.Callsign).ToArray());
+    }
 }
