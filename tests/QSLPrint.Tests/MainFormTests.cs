@@ -104,7 +104,7 @@ public class MainFormTests
         Assert.Equal("K1ABC", FirstCall());
     }
 
-    private static void Menu(MainForm f, string text)
+    internal static void Menu(MainForm f, string text)
         => f.MainMenuStrip!.Items.Cast<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
             .First(i => i.Text.Replace("&", "").StartsWith(text)).PerformClick();
 
