@@ -197,10 +197,10 @@ public static class PrintQueue
     }
 
     [DllImport("winspool.drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool OpenPrinter(string pPrinterName, out IntPtr phPrinter, IntPtr pDefault);
+    internal static extern bool OpenPrinter(string pPrinterName, out IntPtr phPrinter, IntPtr pDefault);
 
     [DllImport("winspool.drv", EntryPoint = "ClosePrinter", SetLastError = true)]
-    private static extern bool ClosePrinter(IntPtr hPrinter);
+    internal static extern bool ClosePrinter(IntPtr hPrinter);
 
     [DllImport("winspool.drv", EntryPoint = "EnumJobsW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool EnumJobs(IntPtr hPrinter, uint firstJob, uint noJobs, uint level,

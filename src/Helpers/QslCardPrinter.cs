@@ -20,7 +20,7 @@ public static class QslCardPrinter
   /// and right alignment. MeasureTrailingSpaces keeps trailing blanks in that width, and NoWrap
   /// keeps each field on one line. Every measure and draw call here shares this format.
   /// </summary>
-  private static readonly StringFormat Sf = new(StringFormat.GenericTypographic)
+  internal static readonly StringFormat Sf = new(StringFormat.GenericTypographic)
   { FormatFlags = StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap };
 
   // cap-height as a fraction of the em, per typeface and style, measured once
@@ -184,10 +184,10 @@ public static class QslCardPrinter
         float tx = m.Xmm;
         if (m.Align != CardHAlign.Left)
         {
-          var tw = g.MeasureString(txt, tf, int.MaxValue, Sf).Width;
+          var tw = TextWidth(txt, tf);
           tx = m.Align == CardHAlign.Center ? m.Xmm - tw / 2f : m.Xmm - tw;
         }
-        g.DrawString(txt, tf, Brushes.Black, tx, m.Ymm + VOffset(g, tf, m.VAlign), Sf);
+        DrawText(g, txt, tf, tx, m.Ymm + VOffset(g, tf, m.VAlign));
         continue;
       }
 
@@ -317,7 +317,7 @@ public static class QslCardPrinter
     };
   }
 
-  private static Font MakeFont(string family, float sizePt, FontStyle style)
+  internal static Font MakeFont(string family, float sizePt, FontStyle style)
   {
     // If the style can't be made, the second try drops it. The last fallback keeps the style on
     // the generic sans serif, and a constructor with no unit means points.
@@ -327,6 +327,49 @@ public static class QslCardPrinter
       try { return new Font(family, sizePt, FontStyle.Regular, GraphicsUnit.Point); }
       catch { return new Font(FontFamily.GenericSansSerif, sizePt, style); }
     }
+  }
+
+  /// <summary>
+  /// Text as a filled outline in millimetres, with its line box's top-left at (x, y) as DrawString
+  /// with Sf puts it. libgdiplus (Mono) sizes and places DrawString in pixels whatever the page
+  /// unit, and spaces small outlines badly, so the outline is built at 100 units and scaled: it
+  /// comes out the same under GDI+ and libgdiplus. Underline is not drawn.
+  /// </summary>
+  internal static void DrawText(Graphics g, string text, Font font, float x, float y)
+  {
+    using var gp = TextPath(text, font, x, y);
+    if (g.PageUnit != GraphicsUnit.Millimeter) { g.FillPath(Brushes.Black, gp); return; }
+    // On paper libgdiplus edges a fill with a line one page unit wide, a whole millimetre here, so
+    // the outline is filled in device pixels through the same transform.
+    var st = g.Save();
+    using var m = g.Transform;
+    using var toPixels = new System.Drawing.Drawing2D.Matrix(g.DpiX / 25.4f * g.PageScale, 0, 0, g.DpiY / 25.4f * g.PageScale, 0, 0);
+    m.Multiply(toPixels, System.Drawing.Drawing2D.MatrixOrder.Append);
+    g.PageUnit = GraphicsUnit.Pixel;
+    g.PageScale = 1f;
+    g.Transform = m;
+    g.FillPath(Brushes.Black, gp);
+    g.Restore(st);
+  }
+
+  /// The reach of the text's outline from its start, in millimetres.
+  internal static float TextWidth(string text, Font font)
+  {
+    using var gp = TextPath(text, font, 0, 0);
+    var b = gp.GetBounds();
+    return b.Width > 0 ? b.Right : 0;
+  }
+
+  private static System.Drawing.Drawing2D.GraphicsPath TextPath(string text, Font font, float x, float y)
+  {
+    const float em = 100f;
+    var gp = new System.Drawing.Drawing2D.GraphicsPath();
+    gp.AddString(text, font.FontFamily, (int)font.Style, em, new PointF(0, 0), Sf);
+    // Points to millimetres: 12 pt is 4.23 mm.
+    float k = font.SizeInPoints / 72f * 25.4f / em;
+    using var m = new System.Drawing.Drawing2D.Matrix(k, 0, 0, k, x, y);
+    gp.Transform(m);
+    return gp;
   }
 
   /// Millimetre grid for the live preview and the calibration sheet.
@@ -640,6 +683,12 @@ public static class QslCardPrinter
     float pageWmm, float pageHmm, float wmm, float hmm)
   {
     var (l, top, r, bot) = UnprintableInDesign(t, e, pageWmm, pageHmm);
+    DrawDeadStrips(g, l, top, r, bot, wmm, hmm);
+  }
+
+  // The strips themselves, in the picture's own sides; the label preview shares them.
+  internal static void DrawDeadStrips(Graphics g, float l, float top, float r, float bot, float wmm, float hmm)
+  {
     // Strips of 0.05 mm or less count as none, which covers default edges where all four are zero.
     if (l <= 0.05f && top <= 0.05f && r <= 0.05f && bot <= 0.05f) return;
     using var wash = new SolidBrush(Color.FromArgb(30, 210, 0, 0));
@@ -797,7 +846,7 @@ public static class QslCardPrinter
     doc.DocumentName = documentName ?? ("QSLPrint" + (calibration ? " pre-printed QSL card calibration" : " pre-printed QSL cards"));
     // Order matters: the saved driver settings go in first, then source, media, orientation and
     // margins are set on top of them.
-    ApplyDevMode(doc, t, printerName);
+    ApplyDevMode(doc, t.DevModeBase64, t.DevModePrinter, printerName);
     ApplyPaperSource(doc, t.PaperSource);
     PrinterMedia.Apply(doc, t.MediaTypeName);
     // The page is always portrait; every turn comes from ApplyRotation.
@@ -855,7 +904,7 @@ public static class QslCardPrinter
 
   // Turns the card's design space into its printed orientation, keeping the
   // card's top-left corner at the origin.
-  private static void ApplyRotation(Graphics g, int rot, float w, float h)
+  internal static void ApplyRotation(Graphics g, int rot, float w, float h)
   {
     switch (rot)
     {
@@ -871,13 +920,13 @@ public static class QslCardPrinter
 
   // Restores the driver settings saved with the template, if they were saved
   // for this printer.
-  private static void ApplyDevMode(PrintDocument doc, QslCardTemplate t, string printerName)
+  internal static void ApplyDevMode(PrintDocument doc, string devModeBase64, string devModePrinter, string printerName)
   {
     // Saved settings apply only to the printer they were saved for, matched ignoring case.
-    if (string.IsNullOrEmpty(t.DevModeBase64) || !string.Equals(t.DevModePrinter, printerName, StringComparison.OrdinalIgnoreCase)) return;
+    if (string.IsNullOrEmpty(devModeBase64) || !string.Equals(devModePrinter, printerName, StringComparison.OrdinalIgnoreCase)) return;
     try
     {
-      var bytes = Convert.FromBase64String(t.DevModeBase64);
+      var bytes = Convert.FromBase64String(devModeBase64);
       // The buffer is freed in finally, even when the settings are rejected.
       IntPtr h = Marshal.AllocHGlobal(bytes.Length);
       try
@@ -892,7 +941,7 @@ public static class QslCardPrinter
   }
 
   /// Selects the template's paper source by name, if the printer offers it.
-  private static void ApplyPaperSource(PrintDocument doc, string? sourceName)
+  internal static void ApplyPaperSource(PrintDocument doc, string? sourceName)
   {
     if (string.IsNullOrWhiteSpace(sourceName)) return;
     try
