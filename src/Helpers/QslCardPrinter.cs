@@ -106,10 +106,10 @@ public static class QslCardPrinter
       float fx = field.Xmm;
       if (field.Align != CardHAlign.Left)
       {
-        var fw = g.MeasureString(text, font, int.MaxValue, Sf).Width;
+        var fw = TextWidth(text, font);
         fx = field.Align == CardHAlign.Center ? field.Xmm - fw / 2f : field.Xmm - fw;
       }
-      g.DrawString(text, font, Brushes.Black, fx, field.Ymm + rowDy + VOffset(g, font, field.VAlign), Sf);
+      DrawText(g, text, font, fx, field.Ymm + rowDy + VOffset(g, font, field.VAlign));
     }
 
     g.PageUnit = GraphicsUnit.Millimeter;
@@ -333,7 +333,7 @@ public static class QslCardPrinter
   /// Text as a filled outline in millimetres, with its line box's top-left at (x, y) as DrawString
   /// with Sf puts it. libgdiplus (Mono) sizes and places DrawString in pixels whatever the page
   /// unit, and spaces small outlines badly, so the outline is built at 100 units and scaled: it
-  /// comes out the same under GDI+ and libgdiplus. Underline is not drawn.
+  /// comes out the same under GDI+ and libgdiplus.
   /// </summary>
   internal static void DrawText(Graphics g, string text, Font font, float x, float y)
   {
@@ -485,7 +485,7 @@ public static class QslCardPrinter
     // With no probed margins or no known sheet size, nothing is marked. The strips are found on
     // the page and then mapped back to the design's sides: after a 90° turn the design's left edge
     // runs along the top of the sheet, so the top strip becomes the left one.
-    if (!e.Any || pageWmm <= 0 || pageHmm <= 0) return (0, 0, 0, 0);
+    if (e is not { Any: true } || pageWmm <= 0 || pageHmm <= 0) return (0, 0, 0, 0);
     var d = DesignSize(t);
     int rot = TotalRotation(t);
     // The card's height along the feed at its printed turn, the partner of the footprint width.
@@ -510,7 +510,7 @@ public static class QslCardPrinter
   /// figure for each edge, so nobody has to measure the sheet to find them.
   private static void DrawPrintableBounds(Graphics g, PrinterEdges e, float pageWmm, float pageHmm)
   {
-    if (!e.Any || pageWmm <= 0 || pageHmm <= 0) return;
+    if (e is not { Any: true } || pageWmm <= 0 || pageHmm <= 0) return;
     // A 0.3 mm inset (0.6 across both sides) keeps the 0.25 mm dashed pen inside the printable
     // area.
     float left = e.Left + 0.3f, top = e.Top + 0.3f;
