@@ -224,7 +224,7 @@ public class PrintQslCardForm : Form
             L("Size:", 10, 20, 66), _numW, L("×", 142, 20, 16), _numH, L("mm", 222, 20, 30),
             L("Rotation:", 280, 20, 80), _cboRotation,
             L("Font:", 10, 48, 66), _cboFont, L("Base pt:", 204, 48, 50), _numBase,
-            L("Text rot.:", 308, 48, 54), _chkCenter, L("Offset X/Y:", 180, 76, 78), _numCalX, _numCalY,
+            L("Text rot.:", 308, 48, 54), _cboTextRot, _chkCenter, L("Offset X/Y:", 180, 76, 78), _numCalX, _numCalY,
             L("mm", 380, 76, 30), L("Feed:", 10, 106, 66), _cboFeed,
             L("QSOs per card:", 10, 134, 106), _numPerCard, L("Row distance:", 180, 134, 96), _numRowDist,
             L("mm", 340, 134, 30), _chkCalSheet, btnCal
@@ -641,10 +641,11 @@ public class PrintQslCardForm : Form
             SetInfo($"A template named \"{name}\" already exists.");
             return;
         }
-        // The stored entry under the old name is replaced, with the edits made so far.
-        _cards.RemoveAll(t => t.Name.Equals(oldName, StringComparison.OrdinalIgnoreCase));
+        // The stored entry under the old name is replaced in its place, with the edits made so far.
+        int at = _cards.FindIndex(t => t.Name.Equals(oldName, StringComparison.OrdinalIgnoreCase));
         _card.Name = name;
-        _cards.Add(Clone(_card));
+        _cards.Insert(at < 0 ? _cards.Count : at, Clone(_card));
+        if (at >= 0) _cards.RemoveAt(at + 1);
         Store($"Renamed to \"{name}\".");
     }
 
