@@ -333,12 +333,14 @@ public static class QslCardPrinter
   /// Text as a filled outline in millimetres, with its line box's top-left at (x, y) as DrawString
   /// with Sf puts it. libgdiplus (Mono) sizes and places DrawString in pixels whatever the page
   /// unit, and spaces small outlines badly, so the outline is built at 100 units and scaled: it
-  /// comes out the same under GDI+ and libgdiplus.
+  /// comes out the same under GDI+ and libgdiplus. Given a format, (x, y) is placed by it as
+  /// DrawString places its point, or the text is laid out in a box of that size from (x, y).
   /// </summary>
-  internal static void DrawText(Graphics g, string text, Font font, float x, float y)
+  internal static void DrawText(Graphics g, string text, Font font, float x, float y,
+                                Brush? brush = null, StringFormat? format = null, SizeF box = default)
   {
-    using var gp = TextPath(text, font, x, y);
-    if (g.PageUnit != GraphicsUnit.Millimeter) { g.FillPath(Brushes.Black, gp); return; }
+    using var gp = TextPath(text, font, x, y, format, box);
+    if (g.PageUnit != GraphicsUnit.Millimeter) { g.FillPath(brush ?? Brushes.Black, gp); return; }
     // On paper libgdiplus edges a fill with a line one page unit wide, a whole millimetre here, so
     // the outline is filled in device pixels through the same transform.
     var st = g.Save();
@@ -348,7 +350,7 @@ public static class QslCardPrinter
     g.PageUnit = GraphicsUnit.Pixel;
     g.PageScale = 1f;
     g.Transform = m;
-    g.FillPath(Brushes.Black, gp);
+    g.FillPath(brush ?? Brushes.Black, gp);
     g.Restore(st);
   }
 
@@ -360,13 +362,15 @@ public static class QslCardPrinter
     return b.Width > 0 ? b.Right : 0;
   }
 
-  private static System.Drawing.Drawing2D.GraphicsPath TextPath(string text, Font font, float x, float y)
+  private static System.Drawing.Drawing2D.GraphicsPath TextPath(string text, Font font, float x, float y,
+                                                               StringFormat? format = null, SizeF box = default)
   {
     const float em = 100f;
-    var gp = new System.Drawing.Drawing2D.GraphicsPath();
-    gp.AddString(text, font.FontFamily, (int)font.Style, em, new PointF(0, 0), Sf);
     // Points to millimetres: 12 pt is 4.23 mm.
     float k = font.SizeInPoints / 72f * 25.4f / em;
+    var gp = new System.Drawing.Drawing2D.GraphicsPath();
+    if (box.IsEmpty) gp.AddString(text, font.FontFamily, (int)font.Style, em, new PointF(0, 0), format ?? Sf);
+    else gp.AddString(text, font.FontFamily, (int)font.Style, em, new RectangleF(0, 0, box.Width / k, box.Height / k), format);
     using var m = new System.Drawing.Drawing2D.Matrix(k, 0, 0, k, x, y);
     gp.Transform(m);
     return gp;
@@ -396,9 +400,9 @@ public static class QslCardPrinter
       // Numbers stop 5 mm short of the right edge and 3 mm short of the bottom so they stay on the
       // sheet.
       for (float x = 10; x <= wmm - 5; x += 10)
-        g.DrawString($"{x:0}", gf, gb, x + 0.3f, 0.2f, Sf);
+        DrawText(g, $"{x:0}", gf, x + 0.3f, 0.2f, gb);
       for (float y = 10; y <= hmm - 3; y += 10)
-        g.DrawString($"{y:0}", gf, gb, 0.3f, y + 0.2f, Sf);
+        DrawText(g, $"{y:0}", gf, 0.3f, y + 0.2f, gb);
     }
 
     using var border = new Pen(Color.FromArgb(120, 120, 120), 0.2f);
@@ -436,14 +440,14 @@ public static class QslCardPrinter
       var (pen, tick) = Cls(mm, minor, mid, maj, tMinor, tMid, tMajor);
       g.DrawLine(pen, mm, 0, mm, tick);
       if (mm % 10 == 0 && mm <= wmm - numPx * 1.6f)
-        g.DrawString($"{mm}", num, nb, mm + 0.4f, band + 0.1f, Sf);
+        DrawText(g, $"{mm}", num, mm + 0.4f, band + 0.1f, nb);
     }
     for (int mm = 1; mm <= (int)hmm; mm++)
     {
       var (pen, tick) = Cls(mm, minor, mid, maj, tMinor, tMid, tMajor);
       g.DrawLine(pen, 0, mm, tick, mm);
       if (mm % 10 == 0 && mm <= hmm - numPx * 1.2f)
-        g.DrawString($"{mm}", num, nb, band + 0.4f, mm + 0.2f, Sf);
+        DrawText(g, $"{mm}", num, band + 0.4f, mm + 0.2f, nb);
     }
   }
 
@@ -530,16 +534,16 @@ public static class QslCardPrinter
     float mx = System.Math.Max(System.Math.Max(e.Left, e.Right), System.Math.Max(e.Top, e.Bottom));
     float banner = w * 0.6f;
     float by = top + h * 0.6f;
-    g.DrawString("NOTE — THE DASHED FRAME IS NOT THE PAPER EDGE", probe, br, new RectangleF(left, by, banner, probe.Size * 3.4f), mid);
-    g.DrawString($"this printer cannot print the outer {mx:0.#} mm of the sheet", f, br, new RectangleF(left, by + probe.Size * 3.6f, banner, 6), mid);
-    g.DrawString($"dashed line = start of the printable area  ·  measure from the PAPER EDGE to it:  " +
-      $"left {e.Left:0.#}  top {e.Top:0.#}  right {e.Right:0.#}  bottom {e.Bottom:0.#} mm", f, br,
-      new RectangleF(left, top + h - 7, w, 5), mid);
+    DrawText(g, "NOTE — THE DASHED FRAME IS NOT THE PAPER EDGE", probe, left, by, br, mid, new SizeF(banner, probe.Size * 3.4f));
+    DrawText(g, $"this printer cannot print the outer {mx:0.#} mm of the sheet", f, left, by + probe.Size * 3.6f, br, mid, new SizeF(banner, 6));
+    DrawText(g, $"dashed line = start of the printable area  ·  measure from the PAPER EDGE to it:  " +
+      $"left {e.Left:0.#}  top {e.Top:0.#}  right {e.Right:0.#}  bottom {e.Bottom:0.#} mm", f,
+      left, top + h - 7, br, mid, new SizeF(w, 5));
     // a short line in from each edge of the frame, with that edge's margin.
     void Side(float px, float py, float dx, float dy, float mm)
     {
       g.DrawLine(pen, px, py, px + dx * 5, py + dy * 5);
-      g.DrawString($"{mm:0.#} mm", f, br, new RectangleF(px + dx * 5 - 9, py + dy * 5 - 3, 18, 6), mid);
+      DrawText(g, $"{mm:0.#} mm", f, px + dx * 5 - 9, py + dy * 5 - 3, br, mid, new SizeF(18, 6));
     }
     Side(left, top + h / 3f, 1, 0, e.Left);
     Side(left + w, top + h / 3f, -1, 0, e.Right);
@@ -581,7 +585,7 @@ public static class QslCardPrinter
         if (x < 0 || x > page.Width) continue;
         any = true;
         g.DrawLine(pen, x, c.Y - tick, x, c.Y + tick);
-        if (i % 50 == 0) g.DrawString($"{i}", num, nb, x - 5f, c.Y + 5.5f, Sf);
+        if (i % 50 == 0) DrawText(g, $"{i}", num, x - 5f, c.Y + 5.5f, nb);
       }
       foreach (int s in new[] { -1, 1 })
       {
@@ -589,7 +593,7 @@ public static class QslCardPrinter
         if (y < 0 || y > page.Height) continue;
         any = true;
         g.DrawLine(pen, c.X - tick, y, c.X + tick, y);
-        if (i % 50 == 0) g.DrawString($"{i}", num, nb, c.X + 6f, y - 3f, Sf);
+        if (i % 50 == 0) DrawText(g, $"{i}", num, c.X + 6f, y - 3f, nb);
       }
       // The loop stops at the first distance where no tick fits on either axis; a centre off the
       // sheet ends it at once.
@@ -605,7 +609,7 @@ public static class QslCardPrinter
       // ones shifted 9 mm so they clear the ticks.
       float dx = c.X + vx * 34 + (Math.Abs(vx) > Math.Abs(vy) ? 0 : 9);
       float dy = c.Y + vy * 34 + (Math.Abs(vx) > Math.Abs(vy) ? -7 : 0);
-      g.DrawString($"{what} {Arrow(vx, vy)}", ll, lb, new RectangleF(dx - 15, dy - 4, 30, 8), mid);
+      DrawText(g, $"{what} {Arrow(vx, vy)}", ll, dx - 15, dy - 4, lb, mid, new SizeF(30, 8));
     }
     Label("+X", ex.X, ex.Y);
     Label("-X", -ex.X, -ex.Y);
@@ -624,7 +628,7 @@ public static class QslCardPrinter
       var st = g.Save();
       g.TranslateTransform(lx, ly);
       g.RotateTransform(-90);
-      g.DrawString(legend, legf, legbr, 0, 0, legmid);
+      DrawText(g, legend, legf, 0, 0, legbr, legmid);
       g.Restore(st);
     }
   }
@@ -753,7 +757,7 @@ public static class QslCardPrinter
     using var fs = new Font("Arial", 7, FontStyle.Bold, GraphicsUnit.Point);
     using var fb = new SolidBrush(forPrint ? Color.Black : Color.FromArgb(150, 30, 110, 200));
     using var mid = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-    g.DrawString("FEED", fs, fb, 0, bot - hl / 2, mid);
+    DrawText(g, "FEED", fs, 0, bot - hl / 2, fb, mid);
     g.Restore(st);
   }
 
@@ -761,7 +765,8 @@ public static class QslCardPrinter
   {
     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
     using var basef = MakeFont(t.FontFamily, 20, FontStyle.Bold);
-    var ext = g.MeasureString("SAMPLE", basef, int.MaxValue, Sf);
+    using var sample = TextPath("SAMPLE", basef, 0, 0);
+    var ext = sample.GetBounds().Size;
     // Guards the divisions below.
     if (ext.Width <= 0 || ext.Height <= 0) return;
     // Measured once at 20 pt, then scaled so the word fills at most 60% of the width and 22% of
@@ -769,7 +774,7 @@ public static class QslCardPrinter
     float size = 20f * Math.Min((design.Width * 0.6f) / ext.Width, (design.Height * 0.22f) / ext.Height);
     using var f = MakeFont(t.FontFamily, Math.Max(4, size), FontStyle.Bold);
     using var c = new StringFormat(Sf) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-    g.DrawString("SAMPLE", f, Brushes.Black, design.Width / 2f, 0.3f * design.Height, c);
+    DrawText(g, "SAMPLE", f, design.Width / 2f, 0.3f * design.Height, Brushes.Black, c);
   }
 
   // ------------------------------------------------------------------
