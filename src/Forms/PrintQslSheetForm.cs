@@ -454,7 +454,7 @@ namespace SysaBex.Forms
             UpdateSheetSummary();
         }
 
-        private static decimal Clamp(NumericUpDown n, decimal v)
+        internal static decimal Clamp(NumericUpDown n, decimal v)
             => Math.Clamp(v, n.Minimum, n.Maximum);
 
         private void PopulatePaper()
@@ -807,7 +807,7 @@ namespace SysaBex.Forms
 
                 // The prompt counts the QSO records passed in, not the labels printed. One QSO can
                 // spill onto several labels.
-                var flag = PromptQslSent(_records.Count);
+                var flag = PromptQslSent(this, _records.Count);
                 if (flag != null)
                 {
                     MarkQslSent  = true;
@@ -830,11 +830,11 @@ namespace SysaBex.Forms
         /// <summary>
         /// Asks whether the printed QSOs are now QSL sent, with the date and method.
         /// </summary>
-        private (string date, string via)? PromptQslSent(int count)
+        internal static (string date, string via)? PromptQslSent(Control owner, int count)
         {
             // The dialog turns off auto-scaling, so every size is scaled by hand. Example: at 144
             // DPI, U(360) = 540 px.
-            int U(int px) => (int)(this.DeviceDpi / 96f * px);
+            int U(int px) => (int)(owner.DeviceDpi / 96f * px);
 
             using var f = new Form
             {
@@ -858,7 +858,7 @@ namespace SysaBex.Forms
             f.CancelButton = btnNo;
             // Returns null on No or close. Otherwise it returns the date as yyyy-MM-dd and the
             // chosen method.
-            return f.ShowDialog(this) != DialogResult.OK ? null : (txtDate.Value.ToString("yyyy-MM-dd"), cboVia.SelectedItem?.ToString() ?? "");
+            return f.ShowDialog(owner) != DialogResult.OK ? null : (txtDate.Value.ToString("yyyy-MM-dd"), cboVia.SelectedItem?.ToString() ?? "");
         }
 
         // ----------------------------------------------------------- templates ---
@@ -887,7 +887,7 @@ namespace SysaBex.Forms
         {
             if (saveAs)
             {
-                string? name = PromptText("Save sheet template as", _sheet.Name);
+                string? name = PromptText(this, "Save sheet template as", _sheet.Name);
                 if (string.IsNullOrWhiteSpace(name)) return;
                 // Save as never overwrites an existing template. Keeping the current name "A4
                 // sheet" stores "A4 sheet 2".
@@ -912,7 +912,7 @@ namespace SysaBex.Forms
         private void RenameTemplate()
         {
             string oldName = _sheet.Name;
-            string? name = PromptText("Rename sheet template", oldName);
+            string? name = PromptText(this, "Rename sheet template", oldName);
             if (string.IsNullOrWhiteSpace(name)) return;
             name = name.Trim();
             // A change of letter case only is treated as no change and ignored.
@@ -943,7 +943,7 @@ namespace SysaBex.Forms
             // Saves first so the original also keeps the current edits. This save stays even if
             // the name prompt below is cancelled.
             SaveTemplate(false);
-            string? name = PromptText("Copy sheet template as", _sheet.Name + " copy");
+            string? name = PromptText(this, "Copy sheet template as", _sheet.Name + " copy");
             if (string.IsNullOrWhiteSpace(name)) return;
 
             var copy = Clone(_sheet);
@@ -993,9 +993,9 @@ namespace SysaBex.Forms
             return name;
         }
 
-        private string? PromptText(string title, string initial)
+        internal static string? PromptText(Control owner, string title, string initial)
         {
-            int U(int px) => (int)(this.DeviceDpi / 96f * px);
+            int U(int px) => (int)(owner.DeviceDpi / 96f * px);
 
             using var f = new Form
             {
@@ -1014,7 +1014,7 @@ namespace SysaBex.Forms
             f.CancelButton = no;
 
             // The result is trimmed and may be empty, so callers test it with IsNullOrWhiteSpace.
-            return f.ShowDialog(this) == DialogResult.OK ? txt.Text.Trim() : null;
+            return f.ShowDialog(owner) == DialogResult.OK ? txt.Text.Trim() : null;
         }
 
         /// <summary>Exports this sheet template to a JSON file.</summary>
@@ -1070,7 +1070,7 @@ namespace SysaBex.Forms
         // --------------------------------------------------------------------
         // Label preview control - auto-fit, white label, frame.
         // --------------------------------------------------------------------
-        private sealed class LabelPreview : Panel
+        internal sealed class LabelPreview : Panel
         {
             private Bitmap? _img;
 
