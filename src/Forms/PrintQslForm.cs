@@ -393,7 +393,7 @@ public class PrintQslForm : Form
                 ? $"Label of {_t.WidthMm:0.#} × {_t.HeightMm:0.#} mm — no QSOs selected."
                 : $"Label of {_t.WidthMm:0.#} × {_t.HeightMm:0.#} mm — {units.Count} label(s) for {_records.Count} QSO(s).";
             if (_edges is { Any: true } e)
-                info += $"   ⚠  The printer cannot print {e.Left:0.#} / {e.Top:0.#} / {e.Right:0.#} / {e.Bottom:0.#} mm (left / top / right / bottom), hatched red.";
+                info += $"   ⚠  The printer cannot print {e.Left:0.#} / {e.Top:0.#} / {e.Right:0.#} / {e.Bottom:0.#} mm (left / top / right / bottom), shaded red.";
             SetInfo(info);
         }
         catch (Exception ex)

@@ -165,7 +165,8 @@ public class LabelWindowTests : IDisposable
             Btn(w, "New").PerformClick();
             Assert.Equal(2, QslTemplateStore.Load().Count);
             using (Answer("Delete label template", "Yes")) Btn(w, "Delete").PerformClick();
-            Btn(w, "Delete").PerformClick();
+            // The last one is not even asked about; a "No" stands ready should it be.
+            using (Answer("Delete label template", "No")) Btn(w, "Delete").PerformClick();
             Assert.True(Info(w).Contains("last template"), Info(w));
         });
 
@@ -178,7 +179,7 @@ public class LabelWindowTests : IDisposable
     }
 
     [Fact]
-    public void Paper_KeptWithTheTemplate_NoPaperTypesHere()
+    public void Paper_KeptWithTheTemplate_NoPaperTypesOrDriverDialogHere()
     {
         Run(w =>
         {
@@ -187,12 +188,15 @@ public class LabelWindowTests : IDisposable
             var media = After<ComboBox>(w, "Paper type:");
             Assert.Equal("(printer default)", string.Join("|", media.Items.Cast<object>()));
             Assert.False(media.Enabled);
+            // No spooler here: the driver's dialog cannot open, it says so and nothing changes.
+            using (Answer("Printer setup", "OK")) Btn(w, "Printer setup…").PerformClick();
             Btn(w, "Save").PerformClick();
         });
 
         var t = QslTemplateStore.Load()[0];
         Assert.NotEqual("", t.PaperName);
         Assert.Equal("", t.MediaTypeName);
+        Assert.Equal("", t.DevModeBase64);
     }
 
     [Fact]
