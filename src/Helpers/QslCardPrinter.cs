@@ -873,6 +873,8 @@ public static class QslCardPrinter
     doc.PrintPage += (_, e) =>
     {
       var g = e.Graphics!;
+      // Mono hands every page the same Graphics, still holding the last page's turn.
+      g.ResetTransform();
       g.PageUnit = GraphicsUnit.Millimeter;
       // The sheet's size as this printer reports it (hundredths of an inch → mm).
       float lblW = e.PageSettings!.Bounds.Width * 0.254f;

@@ -300,6 +300,8 @@ namespace SysaBex.Helpers
             doc.PrintPage += (_, e) =>
             {
                 var g = e.Graphics!;
+                // Mono hands every page the same Graphics, still holding the last page's turn.
+                g.ResetTransform();
                 g.PageUnit = GraphicsUnit.Millimeter;
                 // Offset first, then the turn, as for the cards: the offset moves the label in page millimetres.
                 if (t.CalXmm != 0 || t.CalYmm != 0) g.TranslateTransform(t.CalXmm, t.CalYmm);
