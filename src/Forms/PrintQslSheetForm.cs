@@ -454,7 +454,7 @@ namespace SysaBex.Forms
             UpdateSheetSummary();
         }
 
-        private static decimal Clamp(NumericUpDown n, decimal v)
+        internal static decimal Clamp(NumericUpDown n, decimal v)
             => Math.Clamp(v, n.Minimum, n.Maximum);
 
         private void PopulatePaper()
