@@ -20,7 +20,14 @@ public class SheetTests
         return null;
     }
 
-    private static void Click(Control root, string text) => Find<Button>(root, b => b.Text == text)!.PerformClick();
+    // A button on a tab page is clicked as the user would: with its page brought to the front.
+    private static void Click(Control root, string text)
+    {
+        var button = Find<Button>(root, b => b.Text == text)!;
+        for (var c = button.Parent; c != null; c = c.Parent)
+            if (c is TabPage page && page.Parent is TabControl tabs) tabs.SelectedTab = page;
+        button.PerformClick();
+    }
 
     // Answers each modal dialog once, from a timer that runs inside the dialog's own message loop.
     private static System.Windows.Forms.Timer Answer(Action<Form> answer)
