@@ -42,8 +42,8 @@ namespace SysaBex.Helpers
             HeaderLines = { new QslLabelLine { Text = "To Radio: {CALL}{QSL_VIA_TAG}", Bold = true } },
             Columns =
             {
-                new QslColumn { Header = "Date", Token = "{DATE}", Width = 10 },
-                new QslColumn { Header = "UTC", Token = "{TIME}", Width = 5 },
+                new QslColumn { Header = "Date", Token = "{DATE}", Width = 11 },
+                new QslColumn { Header = "UTC", Token = "{TIME}", Width = 6 },
                 new QslColumn { Header = "Band", Token = "{BAND}", Width = 5 },
                 new QslColumn { Header = "Mode", Token = "{MODE}", Width = 5 },
                 new QslColumn { Header = "RST", Token = "{RST_SENT}", Width = 4 },
