@@ -684,22 +684,7 @@ public class PrintQslCardForm : Form
 
     private void ExportTemplate()
     {
-        using var dlg = new SaveFileDialog
-        {
-            Title = "Export card template", Filter = "JSON (*.json)|*.json",
-            FileName = QslShare.FileName(QslShare.KindCard, _card.Name),
-            InitialDirectory = ExportFolders.Ensure(ExportTopic.QslTemplates, QslShare.KindCard),
-        };
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        try
-        {
-            File.WriteAllText(dlg.FileName, QslShare.ForExport(_card, QslShare.KindCard).ToString(Formatting.Indented));
-            SetInfo("Exported.");
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(this, ex.Message, "Export failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-        }
+        if (QslShareUi.ExportOne(this, _card, QslShare.KindCard, _card.Name)) SetInfo("Exported.");
     }
 
     /// <summary>Imports card templates and shows the last one imported.</summary>

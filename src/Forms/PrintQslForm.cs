@@ -533,26 +533,10 @@ public class PrintQslForm : Form
         return name;
     }
 
+    // Without the printer settings: they belong to this PC.
     private void ExportTemplate()
     {
-        using var dlg = new SaveFileDialog
-        {
-            Title = "Export label template",
-            Filter = "JSON (*.json)|*.json",
-            FileName = QslShare.FileName(QslShare.KindLabel, _t.Name),
-            InitialDirectory = ExportFolders.Ensure(ExportTopic.QslTemplates, QslShare.KindLabel),
-        };
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        try
-        {
-            // Without the printer settings: they belong to this PC.
-            File.WriteAllText(dlg.FileName, QslShare.ForExport(_t, QslShare.KindLabel).ToString(Formatting.Indented));
-            SetInfo("Exported.");
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(this, ex.Message, "Export failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-        }
+        if (QslShareUi.ExportOne(this, _t, QslShare.KindLabel, _t.Name)) SetInfo("Exported.");
     }
 
     private void ImportTemplate()

@@ -1015,25 +1015,7 @@ namespace SysaBex.Forms
         /// <summary>Exports this sheet template to a JSON file.</summary>
         private void ExportTemplate()
         {
-            using var dlg = new SaveFileDialog
-            {
-                Title = "Export sheet template",
-                Filter = "JSON (*.json)|*.json",
-                FileName = QslShare.FileName("qsl-sheet", _sheet.Name),
-                InitialDirectory = ExportFolders.Ensure(ExportTopic.QslTemplates, "qsl-sheet"),
-            };
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-
-            try
-            {
-                var env = QslShare.ForExport(_sheet, "qsl-sheet");
-                File.WriteAllText(dlg.FileName, env.ToString(Formatting.Indented));
-                SetInfo("Exported.");
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(this, ex.Message, "Export failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
+            if (QslShareUi.ExportOne(this, _sheet, "qsl-sheet", _sheet.Name)) SetInfo("Exported.");
         }
 
         /// <summary>Imports sheet templates and selects the last one imported.</summary>

@@ -27,6 +27,34 @@ internal static class QslShareUi
     }
 
     /// <summary>
+    /// Save-file dialog → one template as <see cref="QslShare.ForExport" /> writes it. True when the
+    /// file was written; a failed write is shown, a cancel says nothing.
+    /// </summary>
+    public static bool ExportOne(IWin32Window owner, object template, string kind, string name)
+    {
+        using var dlg = new SaveFileDialog
+        {
+            Title = "Export " + QslShare.Noun(kind) + " template",
+            Filter = "JSON (*.json)|*.json",
+            FileName = QslShare.FileName(kind, name),
+            InitialDirectory = ExportFolders.Ensure(ExportTopic.QslTemplates, kind),
+        };
+        if (dlg.ShowDialog(owner) != DialogResult.OK) return false;
+
+        try
+        {
+            var env = QslShare.ForExport(template, kind);
+            File.WriteAllText(dlg.FileName, env.ToString(Newtonsoft.Json.Formatting.Indented));
+            return true;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(owner, ex.Message, "Export failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Write every <paramref name="kind"/> template into one folder the user
     /// picks. Offers to overwrite anything already there.
     /// </summary>
