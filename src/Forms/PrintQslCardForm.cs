@@ -286,8 +286,6 @@ public class PrintQslCardForm : Form
     /// <summary>The chosen entry of a list headed by "(printer default)", which stores empty.</summary>
     private static string Chosen(ComboBox c) => c.SelectedIndex > 0 ? c.SelectedItem?.ToString() ?? "" : "";
 
-    private static decimal Clamp(NumericUpDown n, decimal v) => Math.Clamp(v, n.Minimum, n.Maximum);
-
     private void FillValues()
     {
         // While _loading, the change handlers neither write back into _card nor redraw.
@@ -307,20 +305,20 @@ public class PrintQslCardForm : Form
         PopulateMedia();
 
         var c = _card;
-        _numW.Value = Clamp(_numW, (decimal)c.WidthMm);
-        _numH.Value = Clamp(_numH, (decimal)c.HeightMm);
+        _numW.Value = PrintQslSheetForm.Clamp(_numW, (decimal)c.WidthMm);
+        _numH.Value = PrintQslSheetForm.Clamp(_numH, (decimal)c.HeightMm);
         _cboRotation.SelectedIndex = QslCardPrinter.Norm(c.Rotation) / 90;
         _cboTextRot.SelectedIndex = QslCardPrinter.Norm(c.TextRotation) / 90;
         int f = _cboFont.Items.IndexOf(c.FontFamily);
         if (f < 0) f = _cboFont.Items.IndexOf("Arial");
         if (_cboFont.Items.Count > 0) _cboFont.SelectedIndex = Math.Max(0, f);
-        _numBase.Value = Clamp(_numBase, (decimal)c.BaseSize);
+        _numBase.Value = PrintQslSheetForm.Clamp(_numBase, (decimal)c.BaseSize);
         _chkCenter.Checked = c.CenterOnPage;
-        _numCalX.Value = Clamp(_numCalX, (decimal)c.CalXmm);
-        _numCalY.Value = Clamp(_numCalY, (decimal)c.CalYmm);
+        _numCalX.Value = PrintQslSheetForm.Clamp(_numCalX, (decimal)c.CalXmm);
+        _numCalY.Value = PrintQslSheetForm.Clamp(_numCalY, (decimal)c.CalYmm);
         _cboFeed.SelectedIndex = Array.FindIndex(QslCardFeed.Choices, x => x.Key == QslCardFeed.Norm(c.Feed));
-        _numPerCard.Value = Clamp(_numPerCard, c.QsosPerCard);
-        _numRowDist.Value = Clamp(_numRowDist, (decimal)c.RowDistanceMm);
+        _numPerCard.Value = PrintQslSheetForm.Clamp(_numPerCard, c.QsosPerCard);
+        _numRowDist.Value = PrintQslSheetForm.Clamp(_numRowDist, (decimal)c.RowDistanceMm);
         _edFields.Bind(c.Fields);
         _edCustom.Bind(c.CustomTexts);
         _edMask.Bind(c.MaskMarks);

@@ -845,24 +845,14 @@ public static class QslCardPrinter
   {
     // An empty card list starts no job and returns 0.
     if (cards.Count == 0) return 0;
-    using var doc = new PrintDocument();
-    doc.PrinterSettings.PrinterName = printerName;
-    if (!doc.PrinterSettings.IsValid) throw new InvalidOperationException("Printer '" + printerName + "' is not available.");
-    doc.DocumentName = documentName ?? ("QSLPrint" + (calibration ? " pre-printed QSL card calibration" : " pre-printed QSL cards"));
-    // Order matters: the saved driver settings go in first, then source, media, orientation and
-    // margins are set on top of them.
-    ApplyDevMode(doc, t.DevModeBase64, t.DevModePrinter, printerName);
-    ApplyPaperSource(doc, t.PaperSource);
-    PrinterMedia.Apply(doc, t.MediaTypeName);
-    // The page is always portrait; every turn comes from ApplyRotation.
-    doc.DefaultPageSettings.Landscape = false;
-    doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-    doc.OriginAtMargins = false;
+    // The saved driver settings go in first, then source and media on top; the page is always
+    // portrait with no margins and no progress dialog - every turn comes from ApplyRotation.
+    using var doc = QslLabelPrinter.NewDocument(printerName,
+      documentName ?? ("QSLPrint" + (calibration ? " pre-printed QSL card calibration" : " pre-printed QSL cards")),
+      "", t.PaperSource, t.MediaTypeName, t.DevModeBase64, t.DevModePrinter);
     // The card paper size is picked only when no driver settings were saved, so saved settings
     // keep their own paper.
     if (string.IsNullOrEmpty(t.DevModeBase64)) TrySetCardPaper(doc, t);
-    // StandardPrintController prints without a progress dialog.
-    doc.PrintController = new StandardPrintController();
     int rot = TotalRotation(t);
     var design = DesignSize(t);
     var footW = FootprintWidth(t);
