@@ -329,11 +329,11 @@ public static class AdifHelper
             {
                 case "CALL": record.Callsign = value.ToUpper(); break;
                 case "QSO_DATE": record.Date = FormatDate(value); break;
-                case "TIME_ON":
+                case "TIME_OFF":
                     if (string.IsNullOrEmpty(record.Time))
                         record.Time = FormatTime(value);
                     break;
-                case "TIME_OFF": record.Time = FormatTime(value); break;
+                case "TIME_ON": record.Time = FormatTime(value); break;
                 case "BAND": record.Band = QsoRecord.NormalizeBand(value); break;
                 case "MODE": record.Mode = value; break;
                 case "SUBMODE": record.Submode = value; break;

@@ -60,6 +60,19 @@ public class AdifTests
         Assert.Equal(recs.Select(Refs), again.Entries.Select(e => Refs(e.Qso)));
     }
 
+    // TIME_ON is the QSO's time, whether TIME_OFF stands after it or before it; export writes it back.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TimeOnIsTheQsoTimeBesideTimeOff(bool offFirst)
+    {
+        string off = Tag("TIME_OFF", "153500");
+        string adi = offFirst ? off + Qso("KH6MTA", "151000", "") : Qso("KH6MTA", "151000", off);
+        var r = AdifHelper.Import(adi)[0];
+        Assert.Equal("15:10:00", r.Time);
+        Assert.Contains("<TIME_ON:6>151000 ", AdifHelper.ExportSingle(r, "N0CALL"));
+    }
+
     // The region tags that export writes, then the fields that an import of that export gives back.
     [Theory]
     [InlineData("291", "ca", "", "", "STATE=CA", "CA||")]
