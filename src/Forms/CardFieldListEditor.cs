@@ -319,6 +319,8 @@ public class CardFieldListEditor : UserControl
                 _txt.Focus();
             });
         }
+        // dispose the menu only after the click that closed it has been handled
+        menu.Closed += (_, _) => anchor.BeginInvoke(menu.Dispose);
         menu.Show(anchor, new Point(0, anchor.Height));
     }
 

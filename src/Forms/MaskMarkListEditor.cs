@@ -209,11 +209,11 @@ public class MaskMarkListEditor : UserControl
         _numH.ValueChanged += (_, _) => Edit(m => m.Hmm = (float)_numH.Value);
         Controls.Add(_numH);
         // This second handler runs after the Edit handler above, because handlers run in the order
-        // they were added. _busy is raised so the H change does not go back through Edit.
+        // they were added. The H change goes through Edit, so the model's height follows as well.
         _numW.ValueChanged += (_, _) =>   // een cirkel houdt zijn proportie als de breedte verandert
         {
             if (!_busy && _chkCircle.Checked && _cboKind.SelectedIndex == (int)MaskMarkKind.Ellipse)
-            { _busy = true; _numH.Value = Clamp(_numH, _numW.Value); _busy = false; }
+                _numH.Value = Clamp(_numH, _numW.Value);
         };
 
         _lblLine = Lb("Line mm:", 8, 318, 62);         // rij 3: lijn-breedte + gevuld/cirkel (#673)

@@ -225,10 +225,11 @@ namespace SysaBex.Forms
             _cboPrinter.SelectedIndexChanged += (s, e) =>
             {
                 if (_loading) return;
-                // The printer is stored first, then paper and media are rebuilt for the new
+                // The printer is stored first, then paper, sources and media are rebuilt for the new
                 // printer.
                 Apply(t => t.Printer = PrinterName);
                 PopulatePaper();
+                PopulateSources();
                 PopulateMedia();
             };
             grpPrinter.Controls.Add(_cboPrinter);
@@ -853,7 +854,7 @@ namespace SysaBex.Forms
             f.CancelButton = btnNo;
             // Returns null on No or close. Otherwise it returns the date as yyyy-MM-dd and the
             // chosen method.
-            return f.ShowDialog(owner) != DialogResult.OK ? null : (txtDate.Value.ToString("yyyy-MM-dd"), cboVia.SelectedItem?.ToString() ?? "");
+            return f.ShowDialog(owner) != DialogResult.OK ? null : (txtDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), cboVia.SelectedItem?.ToString() ?? "");
         }
 
         // ----------------------------------------------------------- templates ---

@@ -77,7 +77,7 @@ public static class AdifHelper
         // length right (5 for "3.1.5").
         sb.AppendLine($"<ADIF_VER:{"3.1.5".Length}>{"3.1.5"}");
         // 15 is the length of "yyyyMMdd HHmmss": eight digits, a space and six digits.
-        sb.AppendLine($"<CREATED_TIMESTAMP:15>{DateTime.UtcNow:yyyyMMdd HHmmss}");
+        sb.AppendLine($"<CREATED_TIMESTAMP:15>{DateTime.UtcNow.ToString("yyyyMMdd HHmmss", System.Globalization.CultureInfo.InvariantCulture)}");
 
         // Stamp the program id so other loggers can see which app wrote the file.
         sb.AppendLine(Branding.AdifProgramIdTag);
@@ -320,7 +320,9 @@ public static class AdifHelper
         foreach (Match m in Regex.Matches(block, @"<(\w+):(\d+)(?::\w+)?>([^<]*)", RegexOptions.IgnoreCase))
         {
             string tag = m.Groups[1].Value.ToUpper();
-            string value = m.Groups[3].Value.Trim();
+            // The value is as long as the tag says, so a '<' inside it (in a comment, say) is kept.
+            int at = m.Groups[3].Index;
+            string value = block.Substring(at, Math.Min(int.Parse(m.Groups[2].Value), block.Length - at)).Trim();
             // This is stored before the switch, so the ContainsKey checks below see only tags
             // earlier in the block.
             raw[tag] = value;

@@ -144,10 +144,10 @@ public class QsoRecord
             // by the format without seconds. The result has an unspecified kind with no time zone
             // applied.
             if (DateTime.TryParseExact(Date + " " + Time,
-                "yyyy-MM-dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out var parsed))
+                "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsed))
                 return parsed;
             if (DateTime.TryParseExact(Date + " " + Time,
-                "yyyy-MM-dd HH:mm", null, System.Globalization.DateTimeStyles.None, out parsed))
+                "yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out parsed))
                 return parsed;
             // An empty or malformed Date or Time gives null rather than a default date, so callers
             // must handle a missing timestamp.

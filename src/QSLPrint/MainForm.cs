@@ -274,7 +274,7 @@ public sealed class MainForm : Form
         if (e.RowIndex < 0 || e.RowIndex >= _shown.Count || e.CellStyle == null) return;
         var q = _shown[e.RowIndex].Qso;
         // "Today" is the UTC date as text, so it only matches QSO dates stored as "yyyy-MM-dd".
-        bool today = q.Date == DateTime.UtcNow.ToString("yyyy-MM-dd");
+        bool today = q.Date == DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         e.CellStyle.BackColor = today
             ? (e.RowIndex % 2 == 0 ? TodayEven : TodayOdd)     // a QSO from today stands out: orange.
             : (e.RowIndex % 2 == 0 ? RowEven : RowOdd);        // QSL blue.
@@ -360,8 +360,8 @@ public sealed class MainForm : Form
         string call = _txtCall.Text.Trim();
         // Formatted in the same "yyyy-MM-dd" shape as Qso.Date, so the ordinal compares below line
         // up. An unticked picker gives "", which switches the bound off.
-        string from = _dtFrom.Checked ? _dtFrom.Value.ToString("yyyy-MM-dd") : "";
-        string to = _dtTo.Checked ? _dtTo.Value.ToString("yyyy-MM-dd") : "";
+        string from = _dtFrom.Checked ? _dtFrom.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "";
+        string to = _dtTo.Checked ? _dtTo.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "";
         foreach (var entry in _list.Entries)
         {
             var q = entry.Qso;

@@ -20,11 +20,15 @@ public sealed class WorkList
     /// <summary>Non-empty when the saved list had to be set aside because it would not load.</summary>
     public string Problem { get; private set; } = "";
 
+    // An unreadable list that could not be set aside at load: where it goes before a save replaces it.
+    private string? _aside;
+
     public void Load()
     {
         // Reset first, so a load that fails leaves an empty list rather than the previous one.
         Entries = new List<Entry>();
         Problem = "";
+        _aside = null;
         if (!File.Exists(FilePath)) return;
         try
         {
@@ -46,8 +50,10 @@ public sealed class WorkList
         {
             // Set it aside rather than starting over, so nothing already printed or imported is lost.
             var bad = Path.Combine(Places.AppData, $"qsos.broken-{DateTime.Now:yyyyMMdd-HHmmss}.json");
-            try { File.Move(FilePath, bad); } catch { }
-            Problem = $"The working list could not be read ({x.Message}). It was set aside as {Path.GetFileName(bad)}.";
+            try { File.Move(FilePath, bad); } catch { _aside = bad; }
+            Problem = $"The working list could not be read ({x.Message}). " + (_aside == null
+                ? $"It was set aside as {Path.GetFileName(bad)}."
+                : $"It could not be set aside yet; it stays as it is until the list is saved, then as {Path.GetFileName(bad)}.");
             AppLogger.App.Exception("Reading " + FilePath, x);
         }
     }
@@ -65,6 +71,8 @@ public sealed class WorkList
             // Writing the temp file first means a serialization or write failure leaves the real
             // file untouched.
             File.WriteAllText(tmp, JsonConvert.SerializeObject(Entries, Formatting.Indented));
+            // The unreadable list goes aside before anything replaces it; while it cannot, nothing is saved.
+            if (_aside != null) { File.Move(FilePath, _aside, true); _aside = null; }
             if (File.Exists(FilePath))
             {
                 // Copied before the move so .bak holds the version being replaced.
@@ -155,7 +163,7 @@ public sealed class WorkList
     {
         // Entries are matched through QsoRecord's own equality.
         var set = new HashSet<QsoRecord>(printed);
-        if (string.IsNullOrEmpty(date)) date = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        if (string.IsNullOrEmpty(date)) date = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         foreach (var e in Entries.Where(e => set.Contains(e.Qso)))
         {
             e.Qso.QslSent = "Y";
@@ -174,7 +182,7 @@ public sealed class WorkList
         sb.AppendLine("QSLPrint ADIF Export");
         // Tag lengths count characters: "3.1.5" is 5, and "yyyyMMdd HHmmss" is 15.
         sb.AppendLine($"<ADIF_VER:5>3.1.5");
-        sb.AppendLine($"<CREATED_TIMESTAMP:15>{DateTime.UtcNow:yyyyMMdd HHmmss}");
+        sb.AppendLine($"<CREATED_TIMESTAMP:15>{DateTime.UtcNow.ToString("yyyyMMdd HHmmss", System.Globalization.CultureInfo.InvariantCulture)}");
         sb.AppendLine(SysaBex.Helpers.Branding.AdifProgramIdTag);
         sb.AppendLine("<EOH>");
         sb.AppendLine();

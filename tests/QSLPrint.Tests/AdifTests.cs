@@ -73,6 +73,29 @@ public class AdifTests
         Assert.Contains("<TIME_ON:6>151000 ", AdifHelper.ExportSingle(r, "N0CALL"));
     }
 
+    // A Thai user's calendar counts Buddhist years: stored and exported dates still count Gregorian ones.
+    [Fact]
+    public void DatesStayGregorianUnderAnotherCalendar() => TestHome.InCulture("th-TH", () =>
+    {
+        var r = AdifHelper.Import(Qso("W1AW", "1207", ""))[0];
+        Assert.Equal(new DateTime(2024, 5, 1, 12, 7, 0), r.QsoDateTime);
+
+        var list = new WorkList();
+        list.Entries.Add(new Entry { Qso = r });
+        list.MarkSent(new[] { r }, "", "");
+        string today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        Assert.Equal(today, r.QslSentDate);
+        Assert.Contains("<CREATED_TIMESTAMP:15>" + today.Replace("-", ""), WorkList.ToAdif(new[] { r }, "N0CALL"));
+
+        using var owner = new Form();
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (_, _) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Mark QSL Sent")?.AcceptButton?.PerformClick();
+        t.Start();
+        var sent = SysaBex.Forms.PrintQslSheetForm.PromptQslSent(owner, 1);
+        t.Dispose();
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), sent?.date);
+    });
+
     // The region tags that export writes, then the fields that an import of that export gives back.
     [Theory]
     [InlineData("291", "ca", "", "", "STATE=CA", "CA||")]

@@ -79,6 +79,31 @@ public class MainFormTests
     }
 
     [Fact]
+    public void AnUnreadableListIsSetAsideBeforeAnythingIsSavedOverIt()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(WorkList.FilePath)!);
+        File.WriteAllText(WorkList.FilePath, "[ { \"Qso\": { \"Callsign\": \"DL1AB\"");
+        // Folders where the set-aside copy would go, so moving the list there fails for now.
+        var now = DateTime.Now;
+        var blocked = Enumerable.Range(-2, 12).Select(s => Path.Combine(Path.GetDirectoryName(WorkList.FilePath)!,
+            $"qsos.broken-{now.AddSeconds(s):yyyyMMdd-HHmmss}.json")).ToList();
+        blocked.ForEach(d => Directory.CreateDirectory(d));
+        using var f = new MainForm();
+        Assert.DoesNotContain("It was set aside", f.List.Problem);
+        f.ImportFiles(new[] { WriteAdif("log.adi", Adif) }, quiet: true);
+        f.List.Save();
+        Assert.StartsWith("[ { \"Qso\"", File.ReadAllText(WorkList.FilePath));
+
+        blocked.ForEach(d => Directory.Delete(d));
+        f.List.Save();
+        var aside = Directory.GetFiles(Path.GetDirectoryName(WorkList.FilePath)!, "qsos.broken-*.json");
+        Assert.StartsWith("[ { \"Qso\"", File.ReadAllText(Assert.Single(aside)));
+        var saved = new WorkList();
+        saved.Load();
+        Assert.Equal(3, saved.Entries.Count);
+    }
+
+    [Fact]
     public void FiltersNarrowTheRowsAndHeaderClicksSort()
     {
         using var f = new MainForm();
@@ -92,6 +117,14 @@ public class MainFormTests
         Assert.Equal("K1ABC", Assert.Single(f.Filtered()).Qso.Callsign);
         Assert.Contains("1 shown  -  3 in the list, 2 not sent yet", All(f).OfType<Label>().Select(l => l.Text));
         f.CallBox.Text = ""; f.BandBox.SelectedItem = "All";
+        var from = All(f).OfType<DateTimePicker>().First();
+        TestHome.InCulture("th-TH", () =>
+        {
+            from.Value = new DateTime(2024, 4, 1);
+            from.Checked = true;
+            Assert.Equal(new[] { "G4XYZ", "K1ABC" }, f.Filtered().Select(e => e.Qso.Callsign).ToArray());
+        });
+        from.Checked = false;
 
         // Call column: the first click sorts up, the second down.
         string FirstCall() => (string)f.Grid.Rows[0].Cells[0].Value;

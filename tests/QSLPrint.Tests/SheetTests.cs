@@ -160,6 +160,22 @@ public class SheetTests
         Assert.Equal(1, QslSheetStore.Load()[0].Content.MaxRowsPerLabel);
     }
 
+    [Fact]
+    public void AnotherPrinter_BringsItsOwnSources_AndDropsTheOldOne()
+    {
+        var sheets = QslSheetStore.Load();
+        sheets[0].Printer = "PDF";
+        sheets[0].PaperSource = "Manual Feed";
+        QslSheetStore.Save(sheets);
+        RunSheets(Qsos("PA3AB"), form =>
+        {
+            var printer = Find<ComboBox>(form, c => c.Items.Contains("PDF"))!;
+            printer.SelectedIndex = printer.Items.Add("Another printer");
+            Click(form, "Save");
+        });
+        Assert.Equal("", QslSheetStore.Load()[0].PaperSource);
+    }
+
     [Theory]
     [InlineData(20, 6, 17, "17 18 19|0 1 2")]   // later sheets from cell 0
     [InlineData(20, 3, 0, "0 1 2")]

@@ -12,4 +12,13 @@ public static class TestHome
         Environment.SetEnvironmentVariable("QSLPRINT_HOME", dir);
         return dir;
     }
+
+    /// <summary>Runs `act` with the user's culture set to `name`, then puts the old one back.</summary>
+    public static void InCulture(string name, Action act)
+    {
+        var was = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
+        try { act(); }
+        finally { Thread.CurrentThread.CurrentCulture = was; }
+    }
 }
