@@ -15,7 +15,7 @@ namespace SysaBex.Helpers
 
         public AppLog(string path) => _path = path;
 
-        public string Path_ => _path;
+        public string FilePath => _path;
 
         public void Info(string msg)  => Write("INFO ", msg);
         public void Warn(string msg)  => Write("WARN ", msg);

@@ -65,7 +65,7 @@ public sealed class MainForm : Form
         file.DropDownItems.Add(new ToolStripSeparator());
         file.DropDownItems.Add(new ToolStripMenuItem("&Settings…", null, (_, _) => OpenSettings()));
         file.DropDownItems.Add(new ToolStripMenuItem("Open the &Export folder", null, (_, _) => OpenFolder(AppSettings.ExportFolder)));
-        file.DropDownItems.Add(new ToolStripMenuItem("Open the &log folder", null, (_, _) => OpenFolder(Path.GetDirectoryName(AppLogger.App.Path_))));
+        file.DropDownItems.Add(new ToolStripMenuItem("Open the &log folder", null, (_, _) => OpenFolder(Path.GetDirectoryName(AppLogger.App.FilePath))));
         file.DropDownItems.Add(new ToolStripSeparator());
         file.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, (_, _) => Close()));
         var help = new ToolStripMenuItem("&Help");

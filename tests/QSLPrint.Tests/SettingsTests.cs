@@ -177,7 +177,7 @@ public class SettingsTests
         l.Stop();   // nobody listens there now
 
         Assert.Contains("Could not check for updates: ", Check(new AppSettings(), manual: true, "OK"));
-        string log = AppLogger.App.Path_;
+        string log = AppLogger.App.FilePath;
         long before = File.Exists(log) ? new FileInfo(log).Length : 0;
         Assert.Equal("", Check(new AppSettings(), manual: false, "OK"));
         Assert.Contains("Update check: ", File.ReadAllText(log).Substring((int)before));
@@ -217,6 +217,6 @@ public class SettingsTests
         Menu(f, "Open the Export folder");
         Lines(1);
         Menu(f, "Open the log folder");
-        Assert.Equal(new[] { AppSettings.ExportFolder, Path.GetDirectoryName(AppLogger.App.Path_) }, Lines(2));
+        Assert.Equal(new[] { AppSettings.ExportFolder, Path.GetDirectoryName(AppLogger.App.FilePath) }, Lines(2));
     }
 }

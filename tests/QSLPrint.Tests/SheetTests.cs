@@ -91,7 +91,7 @@ public class SheetTests
         // 6 labels from cell 18 of 20: 3 on this sheet, 3 on the next, which then continues at cell 4.
         Assert.Equal(new[] { 0, 3 }, starts);
         Assert.All(recs, r => Assert.Equal("Y", r.QslSent));
-        var log = File.ReadAllText(AppLogger.QslPrint.Path_);
+        var log = File.ReadAllText(AppLogger.QslPrint.FilePath);
         Assert.True(log.Contains("6 label(s) on 2 page(s) from cell 18"), log);
     }
 
