@@ -242,9 +242,9 @@ public class PrintQslCardForm : Form
             page.Controls.Add(ed);
             tabs.TabPages.Add(page);
         }
-        _edFields.Changed += Refresh_;
-        _edCustom.Changed += Refresh_;
-        _edMask.Changed += Refresh_;
+        _edFields.Changed += SchedulePreview;
+        _edCustom.Changed += SchedulePreview;
+        _edMask.Changed += SchedulePreview;
         left.Controls.Add(tabs);
         PrintTabs.FramesFirst(tabs, (grpTemplate, "Template"), (grpPrinter, "Printer"), (grpCard, "Card"));
 
@@ -272,10 +272,10 @@ public class PrintQslCardForm : Form
     {
         if (_loading) return;
         change(_card);
-        Refresh_();
+        SchedulePreview();
     }
 
-    private void Refresh_()
+    private void SchedulePreview()
     {
         if (_loading) return;
         // Restarting the countdown draws only the last change of a burst.
@@ -488,12 +488,12 @@ public class PrintQslCardForm : Form
         }
         if (PrintedRecords.Count == 0) { SetInfo("No card printed."); return; }
 
-        var flag = PrintQslSheetForm.PromptQslSent(this, PrintedRecords.Count);
-        if (flag != null)
+        var sent = PrintQslSheetForm.PromptQslSent(this, PrintedRecords.Count);
+        if (sent != null)
         {
             MarkQslSent = true;
-            QslSentDate = flag.Value.date;
-            QslSentVia = flag.Value.via;
+            QslSentDate = sent.Value.date;
+            QslSentVia = sent.Value.via;
         }
         // OK even when marking is declined: the caller reads MarkQslSent.
         DialogResult = DialogResult.OK;

@@ -228,11 +228,11 @@ public class PrintQslForm : Form
 
         // One tab per block of the label body, after the groups above.
         var tabs = new TabControl { Dock = DockStyle.Fill };
-        _edHeader = new LineEditor(Refresh_, _tips);
-        _edCols = new ColumnEditor(Refresh_, _tips);
-        _edFooter = new LineEditor(Refresh_, _tips);
+        _edHeader = new LineEditor(SchedulePreview, _tips);
+        _edCols = new ColumnEditor(SchedulePreview, _tips);
+        _edFooter = new LineEditor(SchedulePreview, _tips);
         _edMask = new MaskMarkListEditor();
-        _edMask.Changed += Refresh_;
+        _edMask.Changed += SchedulePreview;
         foreach (var (page, title) in new (Control, string)[]
                  { (_edHeader.Root, "Header"), (_edCols.Root, "QSO Table"), (_edFooter.Root, "Footer"), (_edMask, "Mask && Mark") })
         {
@@ -271,10 +271,10 @@ public class PrintQslForm : Form
     {
         if (_loading) return;
         change(_t);
-        Refresh_();
+        SchedulePreview();
     }
 
-    private void Refresh_()
+    private void SchedulePreview()
     {
         if (_loading) return;
         // Restarting the countdown draws only the last edit of a burst.
@@ -421,8 +421,8 @@ public class PrintQslForm : Form
             SetInfo($"{pages} label(s) sent to {PrinterName}.");
 
             // The question counts the QSOs handed in; one station's QSOs may fill several labels.
-            var flag = PrintQslSheetForm.PromptQslSent(this, _records.Count);
-            if (flag != null) (MarkQslSent, QslSentDate, QslSentVia) = (true, flag.Value.date, flag.Value.via);
+            var sent = PrintQslSheetForm.PromptQslSent(this, _records.Count);
+            if (sent != null) (MarkQslSent, QslSentDate, QslSentVia) = (true, sent.Value.date, sent.Value.via);
             // OK even when not marked: the caller reads MarkQslSent.
             DialogResult = DialogResult.OK;
             Close();

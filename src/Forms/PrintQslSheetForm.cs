@@ -51,7 +51,7 @@ namespace SysaBex.Forms
         private int _startIndex;
         private Label _lblInfo;
         private Label _lblSheetSummary;
-        private Label _lblSheetInfo2;
+        private Label _lblSheetFit;
         private LabelPreview _preview;
 
         /// <summary>
@@ -270,9 +270,9 @@ namespace SysaBex.Forms
             _lblSheetSummary = MakeLabel("", 10, 18, 430, ContentAlignment.MiddleLeft);
             _lblSheetSummary.Font = new Font("Arial", 9f, FontStyle.Bold);
             grpSheet.Controls.Add(_lblSheetSummary);
-            _lblSheetInfo2 = MakeLabel("", 10, 44, 300, ContentAlignment.MiddleLeft);
-            _lblSheetInfo2.ForeColor = SystemColors.GrayText;
-            grpSheet.Controls.Add(_lblSheetInfo2);
+            _lblSheetFit = MakeLabel("", 10, 44, 300, ContentAlignment.MiddleLeft);
+            _lblSheetFit.ForeColor = SystemColors.GrayText;
+            grpSheet.Controls.Add(_lblSheetFit);
             var btnLayout = new Button { Text = "Edit sheet layout…", Location = new Point(316, 44), Width = 124, Height = 26 };
             btnLayout.Click += (s, e) => EditLayout();
             grpSheet.Controls.Add(btnLayout);
@@ -345,17 +345,17 @@ namespace SysaBex.Forms
             var tabTable  = new TabPage("QSO Table");
             var tabFooter = new TabPage("Footer");
             var tabMask   = new TabPage("Mask && Mark");
-            _edHeader = new LineEditor(Refresh_, _tips);
+            _edHeader = new LineEditor(SchedulePreview, _tips);
             _edHeader.Root.Dock = DockStyle.Fill;
             tabHeader.Controls.Add(_edHeader.Root);
-            _edCols = new ColumnEditor(Refresh_, _tips);
+            _edCols = new ColumnEditor(SchedulePreview, _tips);
             _edCols.Root.Dock = DockStyle.Fill;
             tabTable.Controls.Add(_edCols.Root);
-            _edFooter = new LineEditor(Refresh_, _tips);
+            _edFooter = new LineEditor(SchedulePreview, _tips);
             _edFooter.Root.Dock = DockStyle.Fill;
             tabFooter.Controls.Add(_edFooter.Root);
             _edMask   = new MaskMarkListEditor { Dock = DockStyle.Fill };
-            _edMask.Changed += Refresh_;
+            _edMask.Changed += SchedulePreview;
             tabMask.Controls.Add(_edMask);
             tabs.TabPages.AddRange(new[] { tabHeader, tabTable, tabFooter, tabMask });
 
@@ -602,7 +602,7 @@ namespace SysaBex.Forms
         }
 
         /// <summary>One preview per value edit - typing must not draw per key.</summary>
-        private void Refresh_()
+        private void SchedulePreview()
         {
             if (_loading) return;
             _refreshTimer.Stop();
@@ -617,10 +617,10 @@ namespace SysaBex.Forms
                 $"  on  {t.PageWmm:0.#} × {t.PageHmm:0.#} mm";
 
             var foot = QslSheetGeometry.Footprint(t);
-            _lblSheetInfo2.Text = QslSheetGeometry.FitsOnPage(t)
+            _lblSheetFit.Text = QslSheetGeometry.FitsOnPage(t)
                 ? $"{QslSheetGeometry.CellCount(t)} per sheet — needs paper of {foot.Width:0.#} × {foot.Height:0.#} mm"
                 : "The grid does not fit on the page — open the layout to correct it.";
-            _lblSheetInfo2.ForeColor = QslSheetGeometry.FitsOnPage(t)
+            _lblSheetFit.ForeColor = QslSheetGeometry.FitsOnPage(t)
                 ? SystemColors.GrayText : Color.Firebrick;
         }
 
@@ -639,14 +639,14 @@ namespace SysaBex.Forms
             // Muted so that changing a combo item cannot raise a template switch.
             _loading = true;
             // The name may have been renamed on the layout form.
-            _txtNameProxy();
+            ShowRenamedTemplate();
             _loading = false;
 
             UpdateSheetSummary();
             RenderPreview();
         }
 
-        private void _txtNameProxy()
+        private void ShowRenamedTemplate()
         {
             var cur = _cboTemplate.SelectedItem?.ToString() ?? "";
             int i = _cboTemplate.Items.IndexOf(cur);
@@ -808,12 +808,12 @@ namespace SysaBex.Forms
 
                 // The prompt counts the QSO records passed in, not the labels printed. One QSO can
                 // spill onto several labels.
-                var flag = PromptQslSent(this, _records.Count);
-                if (flag != null)
+                var sent = PromptQslSent(this, _records.Count);
+                if (sent != null)
                 {
                     MarkQslSent  = true;
-                    QslSentDate  = flag.Value.date;
-                    QslSentVia   = flag.Value.via;
+                    QslSentDate  = sent.Value.date;
+                    QslSentVia   = sent.Value.via;
                 }
             }
             catch (Exception ex)
@@ -842,19 +842,19 @@ namespace SysaBex.Forms
             };
             var lbl = new Label { Text = $"Mark the {count} printed QSO(s) as QSL sent?", Location = new Point(U(14), U(14)), AutoSize = true };
             var lblDate = new Label { Text = "Date:", Location = new Point(U(14), U(48)), AutoSize = true };
-            var txtDate = new DateTimePicker { Location = new Point(U(70), U(44)), Width = U(130), Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd" };
+            var dtDate = new DateTimePicker { Location = new Point(U(70), U(44)), Width = U(130), Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd" };
             var lblVia = new Label { Text = "Via:", Location = new Point(U(214), U(48)), AutoSize = true };
             var cboVia = new ComboBox { Location = new Point(U(250), U(44)), Width = U(96), DropDownStyle = ComboBoxStyle.DropDownList };
             cboVia.Items.AddRange(new object[] { "Bureau", "Direct", "Electronic", "Manager" });
             cboVia.SelectedIndex = 0;
             var btnOk = new Button { Text = "Yes", DialogResult = DialogResult.OK, Location = new Point(U(170), U(104)), Size = new Size(U(80), U(28)) };
             var btnNo = new Button { Text = "No",  DialogResult = DialogResult.Cancel, Location = new Point(U(260), U(104)), Size = new Size(U(86), U(28)) };
-            f.Controls.AddRange(new Control[] { lbl, lblDate, txtDate, lblVia, cboVia, btnOk, btnNo });
+            f.Controls.AddRange(new Control[] { lbl, lblDate, dtDate, lblVia, cboVia, btnOk, btnNo });
             f.AcceptButton = btnOk;
             f.CancelButton = btnNo;
             // Returns null on No or close. Otherwise it returns the date as yyyy-MM-dd and the
             // chosen method.
-            return f.ShowDialog(owner) != DialogResult.OK ? null : (txtDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), cboVia.SelectedItem?.ToString() ?? "");
+            return f.ShowDialog(owner) != DialogResult.OK ? null : (dtDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), cboVia.SelectedItem?.ToString() ?? "");
         }
 
         // ----------------------------------------------------------- templates ---

@@ -35,7 +35,7 @@ public class SheetStartDialog : Form
 
         BuildUi();
         UITheme.Apply(this);
-        Refresh_();
+        RefreshPreview();
     }
 
     private void BuildUi()
@@ -67,7 +67,7 @@ public class SheetStartDialog : Form
             Maximum = Math.Max(1, QslSheetGeometry.CellCount(_sheet))
         };
         // The spinner counts from 1 and StartIndex from 0. Every change re-renders the preview.
-        _numStart.ValueChanged += (_, _) => { StartIndex = (int)_numStart.Value - 1; Refresh_(); };
+        _numStart.ValueChanged += (_, _) => { StartIndex = (int)_numStart.Value - 1; RefreshPreview(); };
 
         var btnFresh = new Button { Text = "Fresh sheet", Location = new Point(196, 33), Width = 100, Height = 26 };
         // Setting Value goes through ValueChanged, so StartIndex and the preview update too. If
@@ -138,7 +138,7 @@ public class SheetStartDialog : Form
         return _units.Count <= first ? 1 : 1 + (_units.Count - first + cells - 1) / cells;
     }
 
-    private void Refresh_()
+    private void RefreshPreview()
     {
         // Sheet is set before the image because OnPaint needs the page size to place the image.
         _view.Sheet = _sheet;
