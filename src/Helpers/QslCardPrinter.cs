@@ -224,7 +224,7 @@ public static class QslCardPrinter
         {
           // GDI+ strokes centred on the path: inset by half the width so the
           // ink lands inside the box.
-          float pen = Math.Min(m.LineMm > 0 ? m.LineMm : 0.6f,
+          float pen = Math.Min(m.LineMm > 0 ? m.LineMm : MaskMarkItem.DefaultLineMm,
                                Math.Min(w, h) / 2f);
           // The pen is capped at half the shorter side, so the inset box stays positive. A 4 × 1
           // mm box with the 0.6 mm default gets a 0.5 mm pen and a 3.5 × 0.5 mm path.
@@ -420,33 +420,33 @@ public static class QslCardPrinter
     float tMajor = band;              // every 10mm
     float tMid = band * 0.62f;        // every 5mm
     float tMinor = band * 0.34f;      // every 1mm
-    float numPx = Math.Clamp(band * 0.7f, 2.0f, 3.2f);
-    const float thou = 0.3528f;       // mm per PostScript point
+    float numMm = Math.Clamp(band * 0.7f, 2.0f, 3.2f);
+    const float mmPerPoint = 0.3528f;       // mm per PostScript point
 
     using var minor = new Pen(Color.FromArgb(160, 160, 175), 0f) { Width = 0.1f };
     using var mid = new Pen(Color.FromArgb(110, 110, 130), 0f) { Width = 0.16f };
     using var maj = new Pen(Color.FromArgb(60, 60, 80), 0f) { Width = 0.3f };
-    // numPx is in millimetres; dividing by 0.3528 gives points. For a 140 × 90 mm card: band 4.05,
-    // numPx 2.84 mm, font about 8 pt.
-    using var num = new Font("Arial", numPx / thou, FontStyle.Regular, GraphicsUnit.Point);
+    // numMm is in millimetres; dividing by 0.3528 gives points. For a 140 × 90 mm card: band 4.05,
+    // numMm 2.84 mm, font about 8 pt.
+    using var num = new Font("Arial", numMm / mmPerPoint, FontStyle.Regular, GraphicsUnit.Point);
     using var nb = new SolidBrush(Color.FromArgb(120, 120, 140));
 
-    static (Pen Pen, float Tick) Cls(int mm, Pen p1, Pen p5, Pen p10, float t1, float t5, float t10) =>
+    static (Pen Pen, float Tick) TickStyle(int mm, Pen p1, Pen p5, Pen p10, float t1, float t5, float t10) =>
       mm % 10 == 0 ? (p10, t10) : mm % 5 == 0 ? (p5, t5) : (p1, t1);
 
     // Ticks start at 1 mm because the border already marks 0.
     for (int mm = 1; mm <= (int)wmm; mm++)
     {
-      var (pen, tick) = Cls(mm, minor, mid, maj, tMinor, tMid, tMajor);
+      var (pen, tick) = TickStyle(mm, minor, mid, maj, tMinor, tMid, tMajor);
       g.DrawLine(pen, mm, 0, mm, tick);
-      if (mm % 10 == 0 && mm <= wmm - numPx * 1.6f)
+      if (mm % 10 == 0 && mm <= wmm - numMm * 1.6f)
         DrawText(g, $"{mm}", num, mm + 0.4f, band + 0.1f, nb);
     }
     for (int mm = 1; mm <= (int)hmm; mm++)
     {
-      var (pen, tick) = Cls(mm, minor, mid, maj, tMinor, tMid, tMajor);
+      var (pen, tick) = TickStyle(mm, minor, mid, maj, tMinor, tMid, tMajor);
       g.DrawLine(pen, 0, mm, tick, mm);
-      if (mm % 10 == 0 && mm <= hmm - numPx * 1.2f)
+      if (mm % 10 == 0 && mm <= hmm - numMm * 1.2f)
         DrawText(g, $"{mm}", num, band + 0.4f, mm + 0.2f, nb);
     }
   }
@@ -483,7 +483,7 @@ public static class QslCardPrinter
 
   /// The strips of the card (left, top, right, bottom, in design space) that
   /// fall outside this printer's printable area.
-  public static System.ValueTuple<float, float, float, float> UnprintableInDesign(
+  public static (float, float, float, float) UnprintableInDesign(
     QslCardTemplate t, PrinterEdges e, float pageWmm, float pageHmm)
   {
     // With no probed margins or no known sheet size, nothing is marked. The strips are found on
@@ -867,18 +867,18 @@ public static class QslCardPrinter
       g.ResetTransform();
       g.PageUnit = GraphicsUnit.Millimeter;
       // The sheet's size as this printer reports it (hundredths of an inch → mm).
-      float lblW = e.PageSettings!.Bounds.Width * 0.254f;
-      float lblH = e.PageSettings.Bounds.Height * 0.254f;
+      float pageWmm = e.PageSettings!.Bounds.Width * 0.254f;
+      float pageHmm = e.PageSettings.Bounds.Height * 0.254f;
       if (calibration)
       {
-        DrawCalibration(g, t, lblW, lblH, calEdges);
+        DrawCalibration(g, t, pageWmm, pageHmm, calEdges);
       }
       else
       {
         var (ox, oy) = PageOffset(t);                 // printer calibration offsets, in CARD space
         // Centring uses the printed footprint width. The Max with 0 keeps a card wider than the
         // sheet at the left instead of shifting it past the edge.
-        if (t.CenterOnPage) ox += Math.Max(0f, (lblW - footW) / 2f);   // centre across the sheet
+        if (t.CenterOnPage) ox += Math.Max(0f, (pageWmm - footW) / 2f);   // centre across the sheet
         // Offset first, then rotation, in the same order as the calibration sheet. This makes the
         // offset move the card in page millimetres, so the sheet measures exactly what the cards
         // get.
