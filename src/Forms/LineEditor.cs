@@ -38,7 +38,7 @@ internal sealed class LineEditor
         _field.SelectionChangeCommitted += (_, _) =>
         {
             if (_field.SelectedIndex < 0 || !_text.Enabled) return;
-            string tok = QslLabelPrinter.AvailableTokens[_field.SelectedIndex].Item1;
+            string tok = QslLabelPrinter.AvailableTokens[_field.SelectedIndex].Token;
             int at = _text.SelectionStart;
             _text.Text = _text.Text.Remove(at, _text.SelectionLength).Insert(at, tok);
             _text.SelectionStart = at + tok.Length;

@@ -119,7 +119,7 @@ public class MaskMarkListEditor : UserControl
         {
             if (_busy) return;
             // This cast relies on the combo items being in the same order as the MaskMarkKind
-            // values. The same holds for When (136) and X anchor (249).
+            // values. The same holds for When and X anchor.
             Edit(m => m.Kind = (MaskMarkKind)_cboKind.SelectedIndex);
             // LoadDetail runs after the kind is stored. It is needed because the W box switches
             // between Size and Wmm, and the visible rows change.
@@ -199,7 +199,7 @@ public class MaskMarkListEditor : UserControl
         _numW.ValueChanged += (_, _) => Edit(m =>
         {
             // For Text items the W box holds the font size in points, not a width. LoadDetail
-            // (425) reads it back the same way.
+            // reads it back the same way.
             if (m.Kind == MaskMarkKind.Text) m.Size = (float)_numW.Value; else m.Wmm = (float)_numW.Value;
         });
         Controls.Add(_numW);
@@ -313,7 +313,7 @@ public class MaskMarkListEditor : UserControl
         var cur = (m.Text ?? "").Trim();
         // Free text is kept. Only empty text or text that is exactly one known token gets
         // replaced.
-        if (cur.Length != 0 && !QslLabelPrinter.AvailableTokens.Any(a => a.Item1 == cur)) return;   // eigen tekst blijft staan
+        if (cur.Length != 0 && !QslLabelPrinter.AvailableTokens.Any(a => a.Token == cur)) return;   // eigen tekst blijft staan
         if (cur == m.Field) return;   // er staat al precies het veld - niets te bieden
         // Setting Text raises TextChanged, and through Edit that stores the field in m.Text.
         // Callers only get here when not busy.

@@ -22,7 +22,7 @@ namespace SysaBex.Helpers
     public static class QslLabelPrinter
     {
         // The tokens a text may hold, for the editors' menus and lists.
-        public static readonly (string, string)[] AvailableTokens =
+        public static readonly (string Token, string Description)[] AvailableTokens =
         {
             ("{CALL}", "Callsign"),
             ("{QSL_VIA}", "QSL manager"),
