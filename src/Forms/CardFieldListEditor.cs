@@ -306,16 +306,15 @@ public class CardFieldListEditor : UserControl
         var menu = new ContextMenuStrip();
         foreach (var (token, desc) in QslLabelPrinter.AvailableTokens)
         {
-            string t = token;
             menu.Items.Add($"{token}  —  {desc}", null, (_, _) =>
             {
                 if (!_txt.Enabled) return;
                 // The token goes in at the start of any selection and the selected text is kept.
                 // Assigning Text fires TextChanged, which stores the new text through Edit.
                 int at = _txt.SelectionStart;
-                _txt.Text = _txt.Text.Insert(at, t);
+                _txt.Text = _txt.Text.Insert(at, token);
                 // Assigning Text resets the caret, so it is placed after the inserted token.
-                _txt.SelectionStart = at + t.Length;
+                _txt.SelectionStart = at + token.Length;
                 _txt.Focus();
             });
         }

@@ -73,9 +73,10 @@ public static class AdifHelper
     {
         var sb = new StringBuilder();
         sb.AppendLine("QSLPrint ADIF Export");
-        // The length is taken from the literal, so changing the version string keeps the tag
-        // length right (5 for "3.1.5").
-        sb.AppendLine($"<ADIF_VER:{"3.1.5".Length}>{"3.1.5"}");
+        // The length is taken from the version string, so changing it keeps the tag length right
+        // (5 for "3.1.5").
+        const string adifVersion = "3.1.5";
+        sb.AppendLine($"<ADIF_VER:{adifVersion.Length}>{adifVersion}");
         // 15 is the length of "yyyyMMdd HHmmss": eight digits, a space and six digits.
         sb.AppendLine($"<CREATED_TIMESTAMP:15>{DateTime.UtcNow.ToString("yyyyMMdd HHmmss", System.Globalization.CultureInfo.InvariantCulture)}");
 
@@ -158,96 +159,96 @@ public static class AdifHelper
     {
         var sb = new StringBuilder();
         // Each tag is written only when its value is non-empty.
-        em("CALL", r.Callsign);
+        Emit("CALL", r.Callsign);
         // Stored dates carry dashes, but ADIF wants eight digits, so "yyyy-MM-dd" becomes
         // "yyyyMMdd".
-        em("QSO_DATE", r.Date.Replace("-", ""));
+        Emit("QSO_DATE", r.Date.Replace("-", ""));
         // A stored "12:34:56" goes out as "123456", and "12:34" as "1234".
-        em("TIME_ON", r.Time.Replace(":", "").Replace(" ", ""));
-        em("BAND", r.Band);
+        Emit("TIME_ON", r.Time.Replace(":", "").Replace(" ", ""));
+        Emit("BAND", r.Band);
         var (adifMode, adifSubmode) = AdifMode(r.Mode, r.Submode);
-        em("MODE", adifMode);
-        em("SUBMODE", adifSubmode);
-        em("FREQ", r.Frequency);
-        em("FREQ_RX", r.FrequencyRx);
-        em("BAND_RX", r.BandRx);
-        em("RST_SENT", RstForExport(r.Sent));
-        em("RST_RCVD", RstForExport(r.Received));
-        em("NAME", r.Name);
-        em("GRIDSQUARE", r.Locator);
-        em("COMMENT", r.Comment);
-        em("COUNTRY", r.Country);
-        em("DXCC", r.Dxcc);
-        em("CQZ", r.CqZone);
-        em("ITUZ", r.ItuZone);
+        Emit("MODE", adifMode);
+        Emit("SUBMODE", adifSubmode);
+        Emit("FREQ", r.Frequency);
+        Emit("FREQ_RX", r.FrequencyRx);
+        Emit("BAND_RX", r.BandRx);
+        Emit("RST_SENT", RstForExport(r.Sent));
+        Emit("RST_RCVD", RstForExport(r.Received));
+        Emit("NAME", r.Name);
+        Emit("GRIDSQUARE", r.Locator);
+        Emit("COMMENT", r.Comment);
+        Emit("COUNTRY", r.Country);
+        Emit("DXCC", r.Dxcc);
+        Emit("CQZ", r.CqZone);
+        Emit("ITUZ", r.ItuZone);
         var sec = SectionTags(r.Dxcc, r.State, r.ArrlSect);
-        em("STATE", sec.State);
-        em("ARRL_SECT", sec.ArrlSect);
-        em("APP_SYSABEX_STATE", sec.OwnState);
-        em("APP_SYSABEX_SECTION", sec.OwnSection);
-        em("PROP_MODE", r.Propagation);
-        em("SAT_NAME", r.Satellite);
+        Emit("STATE", sec.State);
+        Emit("ARRL_SECT", sec.ArrlSect);
+        Emit("APP_SYSABEX_STATE", sec.OwnState);
+        Emit("APP_SYSABEX_SECTION", sec.OwnSection);
+        Emit("PROP_MODE", r.Propagation);
+        Emit("SAT_NAME", r.Satellite);
         // The station callsign comes from the caller, not from the record.
-        em("STATION_CALLSIGN", myCallsign);
-        em("OPERATOR", r.MyOperator);
-        em("MY_GRIDSQUARE", r.MyLocator);
-        em("APP_SYSABEX_MY_LOCATION", r.MyLocation);
+        Emit("STATION_CALLSIGN", myCallsign);
+        Emit("OPERATOR", r.MyOperator);
+        Emit("MY_GRIDSQUARE", r.MyLocator);
+        Emit("APP_SYSABEX_MY_LOCATION", r.MyLocation);
         var mySec = MySectionTags(r.MyArrlSect);
-        em("MY_ARRL_SECT", mySec.ArrlSect);
-        em("APP_SYSABEX_MY_SECTION", mySec.OwnSection);
-        em("APP_SYSABEX_TRANSMITTER", r.Transmitter);       // Transmitter 0 = RUN 1, 1 = RUN 2
-        em("APP_SYSABEX_STATION", r.StationName);
-        em("APP_SYSABEX_RADIO", r.RadioNr);
+        Emit("MY_ARRL_SECT", mySec.ArrlSect);
+        Emit("APP_SYSABEX_MY_SECTION", mySec.OwnSection);
+        Emit("APP_SYSABEX_TRANSMITTER", r.Transmitter);       // Transmitter 0 = RUN 1, 1 = RUN 2
+        Emit("APP_SYSABEX_STATION", r.StationName);
+        Emit("APP_SYSABEX_RADIO", r.RadioNr);
 
         // Confirmation state, as one-letter codes and dates without dashes.
-        em("QSL_SENT", ConfirmCode(r.QslSent));
-        em("QSL_SENT_VIA", ViaCode(r.QslSentVia));
-        em("QSL_VIA", r.QslVia);
-        em("QSL_RCVD", ConfirmCode(r.QslReceived));
-        em("QSL_RCVD_VIA", ViaCode(r.QslReceivedVia));
-        // A null date yields null here, which em skips.
-        em("QSLSDATE", r.QslSentDate?.Replace("-", ""));
-        em("QSLRDATE", r.QslReceivedDate?.Replace("-", ""));
-        em("LOTW_QSL_SENT", ConfirmCode(r.LotwSent));
-        em("LOTW_QSL_RCVD", ConfirmCode(r.LotwReceived));
-        em("LOTW_QSLSDATE", r.LotwSentDate?.Replace("-", ""));
-        em("LOTW_QSLRDATE", r.LotwReceivedDate?.Replace("-", ""));
-        em("EQSL_QSL_SENT", ConfirmCode(r.EqslSent));
-        em("EQSL_QSL_RCVD", ConfirmCode(r.EqslReceived));
-        em("EQSL_QSLSDATE", r.EqslSentDate?.Replace("-", ""));
-        em("EQSL_QSLRDATE", r.EqslReceivedDate?.Replace("-", ""));
-        em("EQSL_AG", r.EqslAg);
-        em("APP_SYSABEX_CLUBLOG_MATCH", r.ClubLogMatch);
-        em("APP_SYSABEX_CLUBLOG_MATCH_DATE", r.ClubLogMatchDate?.Replace("-", ""));
+        Emit("QSL_SENT", ConfirmCode(r.QslSent));
+        Emit("QSL_SENT_VIA", ViaCode(r.QslSentVia));
+        Emit("QSL_VIA", r.QslVia);
+        Emit("QSL_RCVD", ConfirmCode(r.QslReceived));
+        Emit("QSL_RCVD_VIA", ViaCode(r.QslReceivedVia));
+        // A null date yields null here, which Emit skips.
+        Emit("QSLSDATE", r.QslSentDate?.Replace("-", ""));
+        Emit("QSLRDATE", r.QslReceivedDate?.Replace("-", ""));
+        Emit("LOTW_QSL_SENT", ConfirmCode(r.LotwSent));
+        Emit("LOTW_QSL_RCVD", ConfirmCode(r.LotwReceived));
+        Emit("LOTW_QSLSDATE", r.LotwSentDate?.Replace("-", ""));
+        Emit("LOTW_QSLRDATE", r.LotwReceivedDate?.Replace("-", ""));
+        Emit("EQSL_QSL_SENT", ConfirmCode(r.EqslSent));
+        Emit("EQSL_QSL_RCVD", ConfirmCode(r.EqslReceived));
+        Emit("EQSL_QSLSDATE", r.EqslSentDate?.Replace("-", ""));
+        Emit("EQSL_QSLRDATE", r.EqslReceivedDate?.Replace("-", ""));
+        Emit("EQSL_AG", r.EqslAg);
+        Emit("APP_SYSABEX_CLUBLOG_MATCH", r.ClubLogMatch);
+        Emit("APP_SYSABEX_CLUBLOG_MATCH_DATE", r.ClubLogMatchDate?.Replace("-", ""));
 
         // POTA references go out as a full comma list; the others as the first reference,
         // with the whole list in the app's own tag when there is more than one.
-        en("POTA_REF",    "",      r.PotaRef);
-        en("MY_POTA_REF", "",      r.MyPotaRef);
+        EmitRefs("POTA_REF",    "",      r.PotaRef);
+        EmitRefs("MY_POTA_REF", "",      r.MyPotaRef);
         // References A and B give WWFF_REF "A" and APP_SYSABEX_WWFF_REFS "A,B". A single
         // reference gives only WWFF_REF.
-        en("WWFF_REF",    "WWFF",  r.WwffRef);
-        en("MY_WWFF_REF", "MYWWFF", r.MyWwffRef);
-        en("SOTA_REF",    "SOTA",  r.SotaRef);
-        en("MY_SOTA_REF", "MYSOTA", r.MySotaRef);
-        en("IOTA",        "IOTA",  r.IotaRef);
-        en("MY_IOTA",     "MYIOTA", r.MyIotaRef);
+        EmitRefs("WWFF_REF",    "WWFF",  r.WwffRef);
+        EmitRefs("MY_WWFF_REF", "MYWWFF", r.MyWwffRef);
+        EmitRefs("SOTA_REF",    "SOTA",  r.SotaRef);
+        EmitRefs("MY_SOTA_REF", "MYSOTA", r.MySotaRef);
+        EmitRefs("IOTA",        "IOTA",  r.IotaRef);
+        EmitRefs("MY_IOTA",     "MYIOTA", r.MyIotaRef);
 
         // SIG / SIG_INFO carry the POTA references, or the WWFF ones when there are none,
         // for software that reads only those.
         var othersig  = Sig(r.PotaRef,   r.WwffRef);
-        em("SIG",      othersig.Sig);
-        em("SIG_INFO", othersig.Info);
+        Emit("SIG",      othersig.Sig);
+        Emit("SIG_INFO", othersig.Info);
         var mysig     = Sig(r.MyPotaRef, r.MyWwffRef);
-        em("MY_SIG",   mysig.Sig);
-        em("MY_SIG_INFO", mysig.Info);
+        Emit("MY_SIG",   mysig.Sig);
+        Emit("MY_SIG_INFO", mysig.Info);
 
         // Contest exchange: a plain serial number goes in STX / SRX, anything else in the _STRING tag.
-        em(r.SentExchange.Trim().All(char.IsDigit) ? "STX" : "STX_STRING", r.SentExchange);
-        // An empty exchange counts as all digits, but em writes nothing for it.
-        em(r.ReceivedExchange.Trim().All(char.IsDigit) ? "SRX" : "SRX_STRING", r.ReceivedExchange);
+        Emit(r.SentExchange.Trim().All(char.IsDigit) ? "STX" : "STX_STRING", r.SentExchange);
+        // An empty exchange counts as all digits, but Emit writes nothing for it.
+        Emit(r.ReceivedExchange.Trim().All(char.IsDigit) ? "SRX" : "SRX_STRING", r.ReceivedExchange);
 
-        em("CONTEST_ID", r.Contest);
+        Emit("CONTEST_ID", r.Contest);
 
         // Every record ends in <EOR>, which Import splits on.
         sb.Append("<EOR>");
@@ -255,21 +256,21 @@ public static class AdifHelper
 
         // Null and empty values are skipped, so absent fields produce no tag. The length is the
         // string's character count, and the trailing space separates tags.
-        void em(string tag, string? value)
+        void Emit(string tag, string? value)
         {
             if (!string.IsNullOrEmpty(value))
                 sb.Append($"<{tag}:{value.Length}>{value} ");
         }
 
-        void en(string tag, string own, string value)
+        void EmitRefs(string tag, string own, string value)
         {
             var refs = Refs.Split(value);
             // No references means no tags at all.
             if (refs.Count == 0) return;
             if (own.Length == 0)
-            { em(tag, string.Join(",", refs)); return; }
-            em(tag, refs[0]);
-            if (refs.Count > 1) em("APP_SYSABEX_" + own + "_REFS", string.Join(",", refs));
+            { Emit(tag, string.Join(",", refs)); return; }
+            Emit(tag, refs[0]);
+            if (refs.Count > 1) Emit("APP_SYSABEX_" + own + "_REFS", string.Join(",", refs));
         }
     }
 

@@ -153,14 +153,14 @@ namespace SysaBex.Helpers
                             // Names are checked against the list as it grows, so two imports with
                             // the same name in one batch also end up distinct.
                             t.Name = Unique(t.Name, "Imported label", labels.Select(x => x.Name), r);
-                            Font(t.FontFamily, installed, r);
+                            NoteMissingFont(t.FontFamily, installed, r);
                             labels.Add(t); r.Labels++; r.NewLabels.Add(t.Name);
                         }
                         else if (k == KindCard)
                         {
                             var t = jo.ToObject<QslCardTemplate>() ?? throw new System.IO.InvalidDataException("unreadable");
                             t.Name = Unique(t.Name, "Imported card", cards.Select(x => x.Name), r);
-                            Font(t.FontFamily, installed, r);
+                            NoteMissingFont(t.FontFamily, installed, r);
                             cards.Add(t); r.Cards++; r.NewCards.Add(t.Name);
                         }
                         else if (k == KindSheet)
@@ -168,7 +168,7 @@ namespace SysaBex.Helpers
                             var t = jo.ToObject<QslSheetTemplate>() ?? throw new System.IO.InvalidDataException("unreadable");
                             t.Name = Unique(t.Name, "Imported sheet", sheets.Select(x => x.Name), r);
                             // A sheet's font is its content's; Content may be null in the file.
-                            Font(t.Content?.FontFamily, installed, r);
+                            NoteMissingFont(t.Content?.FontFamily, installed, r);
                             sheets.Add(t); r.Sheets++; r.NewSheets.Add(t.Name);
                         }
                         else r.Skipped.Add(System.IO.Path.GetFileName(file) + ": not a QSL template");
@@ -198,7 +198,7 @@ namespace SysaBex.Helpers
             return n;
         }
 
-        private static void Font(string family, System.Collections.Generic.HashSet<string> installed, ImportResult r)
+        private static void NoteMissingFont(string family, System.Collections.Generic.HashSet<string> installed, ImportResult r)
         {
             // A blank family is not reported; the lookup ignores case.
             if (!string.IsNullOrWhiteSpace(family) && !installed.Contains(family)) r.MissingFonts.Add(family);

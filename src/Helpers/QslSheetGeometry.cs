@@ -44,7 +44,7 @@ namespace SysaBex.Helpers
             if (!e.Any || t.Columns <= 0 || t.Rows <= 0) return (0, 0, 0, 0);
 
             // The printer's edges turned to the feed rotation.
-            var (ux, uy, wx, wy) = Map(Norm(FeedRotation(t)), e.Left, e.Top, e.Right, e.Bottom);
+            var (edgeLeft, edgeTop, edgeRight, edgeBottom) = Map(Norm(FeedRotation(t)), e.Left, e.Top, e.Right, e.Bottom);
             float left = 0, top = 0, right = 0, bottom = 0;
 
             // For each cell, how far the unprintable band on each page edge reaches into it; the
@@ -53,10 +53,10 @@ namespace SysaBex.Helpers
             {
                 var c = CellRect(t, i);
                 // E.g. a 5 mm left band and a cell at X = 3 mm clip 2 mm of that cell.
-                left = Math.Max(left, Math.Max(0, ux - c.X));
-                top = Math.Max(top, Math.Max(0, uy - c.Y));
-                right = Math.Max(right, Math.Max(0, (c.X + c.Width) - (t.PageWmm - wx)));
-                bottom = Math.Max(bottom, Math.Max(0, (c.Y + c.Height) - (t.PageHmm - wy)));
+                left = Math.Max(left, Math.Max(0, edgeLeft - c.X));
+                top = Math.Max(top, Math.Max(0, edgeTop - c.Y));
+                right = Math.Max(right, Math.Max(0, (c.X + c.Width) - (t.PageWmm - edgeRight)));
+                bottom = Math.Max(bottom, Math.Max(0, (c.Y + c.Height) - (t.PageHmm - edgeBottom)));
             }
 
             // Back into the label's box - the inverse of the rotation the canvas gets.

@@ -137,16 +137,16 @@ public sealed class WorkList
     {
         bool changed = false;
         // A null field counts as "", so only a code that really differs sets changed.
-        string Up(string? v) { var u = AdifHelper.ConfirmCode(v); if (u != (v??"")) changed = true; return u; }
-        string Z(string? v) { var z = AdifHelper.ViaCode(v); if (z != (v??"")) changed = true; return z; }
-        r.QslSent       = Up(r.QslSent);
-        r.QslReceived   = Up(r.QslReceived);
-        r.LotwSent      = Up(r.LotwSent);
-        r.LotwReceived  = Up(r.LotwReceived);
-        r.EqslSent      = Up(r.EqslSent);
-        r.EqslReceived  = Up(r.EqslReceived);
-        r.QslSentVia    = Z(r.QslSentVia);
-        r.QslReceivedVia= Z(r.QslReceivedVia);
+        string Confirm(string? v) { var code = AdifHelper.ConfirmCode(v); if (code != (v??"")) changed = true; return code; }
+        string Via(string? v) { var code = AdifHelper.ViaCode(v); if (code != (v??"")) changed = true; return code; }
+        r.QslSent       = Confirm(r.QslSent);
+        r.QslReceived   = Confirm(r.QslReceived);
+        r.LotwSent      = Confirm(r.LotwSent);
+        r.LotwReceived  = Confirm(r.LotwReceived);
+        r.EqslSent      = Confirm(r.EqslSent);
+        r.EqslReceived  = Confirm(r.EqslReceived);
+        r.QslSentVia    = Via(r.QslSentVia);
+        r.QslReceivedVia= Via(r.QslReceivedVia);
         return changed;
     }
 
